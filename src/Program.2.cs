@@ -366,8 +366,7 @@ namespace TtCmd
                             Math.Max(0, Math.Min(1000,
                                 s.UserVolume(who) + dir * 10)));
                         return VolumeText(s, who);
-                    },
-                    rightDefault: false);
+                    });
                 if (pick == null || pick == "0") break;
                 key = pick;
 
@@ -730,7 +729,7 @@ namespace TtCmd
                     ch.nParentID = n.Value;
                 }),
                 Number("max", "Maximum people", () => ch.nMaxUsers,
-                    v => ch.nMaxUsers = v, 1, 100000),
+                    v => ch.nMaxUsers = v, 1, 100000, 1),
                 Number("quota", "File space",
                     () => (int)(ch.nDiskQuota / (1024 * 1024)),
                     v => ch.nDiskQuota = (long)v * 1024 * 1024,
@@ -777,26 +776,10 @@ namespace TtCmd
                     & ChannelType.CHANNEL_SOLO_TRANSMIT) != 0;
             if (!isNew)
             {
-                fields.Add(Do("talkers", "Who can talk", () =>
-                {
-                    var users = (ch.transmitUsers ?? new int[0])
-                        .Where(u => u != 0).ToArray();
-                    if (users.Length == 0)
-                    {
-                        Out.Print("Nobody can talk here.");
-                        return;
-                    }
-                    var items = users.Select(u => ("u" + u,
-                            UserName(s, u)
-                            + (u == s.Tt.GetMyUserID()
-                                ? ", you" : "")))
-                        .ToList();
-                    items.Add(("0", "Back"));
-                    Menu("Who can talk here", items, "u" + users[0]);
-                }));
+                fields.Add(Do("talkers", "Who can talk", () => ch = ClassroomMenu(s, ch)));
                 fields[fields.Count - 1].Visible = () =>
                     (ch.uChannelType
-                        & ChannelType.CHANNEL_SOLO_TRANSMIT) != 0;
+                        & ChannelType.CHANNEL_CLASSROOM) != 0;
             }
             fields.Add(Number("tov", "Voice time limit",
                 () => ch.nTimeOutTimerVoiceMSec,
@@ -808,40 +791,7 @@ namespace TtCmd
                 v => ch.nTimeOutTimerMediaFileMSec = v,
                 0, 3600000, 1000, "",
                 v => v == 0 ? "none" : v + " milliseconds"));
-            fields.Add(Do("codec", "Audio", () =>
-            {
-                var n = Menu("Audio on this channel",
-                    new List<(string, string)>
-                    {
-                        ("opus", "Opus, high quality"),
-                        ("0", "Back"),
-                    }, null);
-                if (n != "opus") return;
-                // Keeps the current Opus settings; any other codec is replaced with the default
-                // Opus settings.
-                if (ch.audiocodec.nCodec != Codec.OPUS_CODEC)
-                    ch.audiocodec = DefaultOpus();
-                var o = ch.audiocodec.opus;
-
-                var bitFields = new List<Field>
-                {
-                    Number("bit", "Bitrate",
-                        () => o.nBitRate, v => o.nBitRate = v,
-                        6000, 510000, 1000, "", v => v / 1000
-                            + " kilobits per second"),
-                    Number("fs", "Frame size", () => o.nFrameSizeMSec == 0 ? 20 : o.nFrameSizeMSec,
-                        v => o.nFrameSizeMSec = v,
-                        5, 120, 5, " milliseconds")
-                };
-
-                Form("Opus audio", bitFields, new List<(string, string)>
-                {
-                    ("ok", "OK"),
-                });
-                // o is a copy of the Opus struct, so the edits made in the form must be written
-                // back here.
-                ch.audiocodec.opus = o;
-            }));
+            fields.Add(Do("codec", "Audio", () => ch.audiocodec = CodecMenu(ch.audiocodec)));
             fields[fields.Count - 1].Show = () => CodecText(ch.audiocodec);
             fields.Add(Bool("agc", "Channel audio processing", () => ch.audiocfg.bEnableAGC, v => ch.audiocfg.bEnableAGC = v));
             fields.Add(Number("gain", "Gain level", () => ch.audiocfg.nGainLevel, v => ch.audiocfg.nGainLevel = v, 0, 32000, 500, ""));

@@ -80,13 +80,12 @@ namespace TtCmd
             // The form works in kbps while the struct stores bits per second, so 64 in the form
             // becomes 64000.
             items.Add(Only(Number("obit", "Bitrate", () => c.opus.nBitRate / 1000, v => c.opus.nBitRate = v * 1000, 6, 510, 8, " kbps", null), () => c.nCodec == Codec.OPUS_CODEC));
-            // The flag toggles set or clear one bit of uFlags and keep the other Opus flags as
-            // they were.
-            items.Add(Only(Bool("ovbr", "Variable bitrate", () => (c.opus.uFlags & OpusConstants.OPUS_FLAG_VBR) != 0, v => c.opus.uFlags = v == true ? c.opus.uFlags | OpusConstants.OPUS_FLAG_VBR : c.opus.uFlags & ~OpusConstants.OPUS_FLAG_VBR), () => c.nCodec == Codec.OPUS_CODEC));
-            items.Add(Only(Bool("ovbrc", "Constrained variable bitrate", () => (c.opus.uFlags & OpusConstants.OPUS_FLAG_VBR_CONSTRAINT) != 0, v => c.opus.uFlags = v == true ? c.opus.uFlags | OpusConstants.OPUS_FLAG_VBR_CONSTRAINT : c.opus.uFlags & ~OpusConstants.OPUS_FLAG_VBR_CONSTRAINT), () => c.nCodec == Codec.OPUS_CODEC));
+            // Each toggle sets one Opus switch and keeps the others as they were.
+            items.Add(Only(Bool("ovbr", "Variable bitrate", () => c.opus.bVBR, v => c.opus.bVBR = v == true), () => c.nCodec == Codec.OPUS_CODEC));
+            items.Add(Only(Bool("ovbrc", "Constrained variable bitrate", () => c.opus.bVBRConstraint, v => c.opus.bVBRConstraint = v == true), () => c.nCodec == Codec.OPUS_CODEC));
             items.Add(Only(Number("ocx", "Complexity", () => c.opus.nComplexity, v => c.opus.nComplexity = v, 0, 10, 1, "", null), () => c.nCodec == Codec.OPUS_CODEC));
-            items.Add(Only(Bool("ofec", "Error correction", () => (c.opus.uFlags & OpusConstants.OPUS_FLAG_FEC) != 0, v => c.opus.uFlags = v == true ? c.opus.uFlags | OpusConstants.OPUS_FLAG_FEC : c.opus.uFlags & ~OpusConstants.OPUS_FLAG_FEC), () => c.nCodec == Codec.OPUS_CODEC));
-            items.Add(Only(Bool("odtx", "Send nothing during silence", () => (c.opus.uFlags & OpusConstants.OPUS_FLAG_DTX) != 0, v => c.opus.uFlags = v == true ? c.opus.uFlags | OpusConstants.OPUS_FLAG_DTX : c.opus.uFlags & ~OpusConstants.OPUS_FLAG_DTX), () => c.nCodec == Codec.OPUS_CODEC));
+            items.Add(Only(Bool("ofec", "Error correction", () => c.opus.bFEC, v => c.opus.bFEC = v == true), () => c.nCodec == Codec.OPUS_CODEC));
+            items.Add(Only(Bool("odtx", "Send nothing during silence", () => c.opus.bDTX, v => c.opus.bDTX = v == true), () => c.nCodec == Codec.OPUS_CODEC));
             items.Add(Only(Number("otx", "Packet interval", () => c.opus.nTxIntervalMSec, v => c.opus.nTxIntervalMSec = v, 10, 500, 10, " milliseconds", null), () => c.nCodec == Codec.OPUS_CODEC));
             items.Add(Only(Choice("ofs", "Frame size", new[] { (0, "same as packet interval"), (2, "2.5 milliseconds"), (5, "5 milliseconds"), (10, "10 milliseconds"), (20, "20 milliseconds"), (40, "40 milliseconds"), (60, "60 milliseconds"), (80, "80 milliseconds"), (100, "100 milliseconds"), (120, "120 milliseconds") }, () => c.opus.nFrameSizeMSec, v => c.opus.nFrameSizeMSec = v), () => c.nCodec == Codec.OPUS_CODEC));
             items.Add(Only(Choice("sband", "Band", Bands, () => c.speex.nBandmode, v => c.speex.nBandmode = v), () => c.nCodec == Codec.SPEEX_CODEC));

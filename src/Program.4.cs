@@ -464,15 +464,15 @@ namespace TtCmd
 
         // The screen for choosing from a list. While a session is open its slash commands
         // run from here as well, in case a connection ends while the screen is showing.
-        static string Menu(string title, List<(string key, string label)> items, string selectKey = null,
-                           Func<string, int, string> adjust = null, bool allowDelete = false)
+        static string Menu(string title, List<(string key, string label)> items, string initial = null,
+                           Func<string, int, string> onRight = null, bool allowDelete = false)
         {
             while (true)
             {
-                // An unknown or null selectKey gives -1 from FindIndex, so the first item is
+                // An unknown or null initial gives -1 from FindIndex, so the first item is
                 // selected.
-                int pos = Math.Max(0, items.FindIndex(it => it.key == selectKey));
-                string result = form.ShowMenu(title, items, pos, adjust, allowDelete);
+                int pos = Math.Max(0, items.FindIndex(it => it.key == initial));
+                string result = form.ShowMenu(title, items, pos, onRight, allowDelete);
                 if (form.IsClosing) throw new QuitException();
                 // Ordinary keys and null go back to the caller. Slash input is handled here and
                 // the same menu is shown again.

@@ -385,9 +385,9 @@ namespace TtCmd
                 if (pick == null || pick == "0") return;
                 // A delete keypress comes back as this marker and the item's key instead of a
                 // plain pick.
-                if (pick.StartsWith("\x01delete:"))
+                if (pick.StartsWith(MainForm.DeletePrefix))
                 {
-                    string k = pick.Substring("\x01delete:".Length);
+                    string k = pick.Substring(MainForm.DeletePrefix.Length);
                     // The files array is the one the menu was built from, so the index matches
                     // what was shown even if the server list has changed since.
                     if (k != "0") DeleteFile(s, files[int.Parse(k) - 1]);

@@ -571,9 +571,9 @@ internal static partial class Program
         {
             string pick = Menu("Panning, left and right arrows move", new List<(string, string)>
             {
-                ("p1", PanItemText(1)), ("p2", PanItemText(2)),
+                ("p1", InputPanText(1)), ("p2", InputPanText(2)),
                 ("c", "Center both"), ("0", "Back"),
-            }, initial: item, onRight: PanArrow);
+            }, initial: item, onRight: StepInputPan);
             if (pick == null || pick == "0")
             {
                 lock (audioLock)

@@ -279,9 +279,9 @@ namespace TtCmd
                 if (pick == null || pick == "0") break;
                 // A pick with this prefix means Delete was pressed, and the item key follows it.
                 // Only ban items, whose keys start with "b", are acted on.
-                if (pick.StartsWith("\x01delete:"))
+                if (pick.StartsWith(MainForm.DeletePrefix))
                 {
-                    var key = pick.Substring("\x01delete:".Length);
+                    var key = pick.Substring(MainForm.DeletePrefix.Length);
                     if (key.StartsWith("b")) Unban(s, list[int.Parse(key.Substring(1))]);
                     // The cursor stays at the same position. The list is fetched again at the top
                     // of the loop, so after an unban the indices match the new list.

@@ -252,7 +252,7 @@ namespace TtCmd
         }
 
         // One pass over the channel list, a child after its own, each level sorted by name.
-        static void AddChannelTree(int parent, ref ChannelTree a)
+        static void AddChannelTree(int parent, ref ChannelLists a)
         {
             // Depth first: each channel is added right before its own children, and siblings are
             // ordered by name ignoring case, so "alpha" comes before "Beta".
@@ -268,7 +268,7 @@ namespace TtCmd
         }
 
         // All channels, and the same channels in tree order.
-        sealed class ChannelTree
+        sealed class ChannelLists
         {
             public List<Channel> all = new List<Channel>();
             public List<Channel> list = new List<Channel>();
@@ -278,16 +278,16 @@ namespace TtCmd
         static readonly (string key, string text, bool def, Sounds.Kind[] needs)[] NotifyList =
             { ("notify_dm", "Direct messages", true, new[] { Sounds.Kind.DirectMessage }),
               ("notify_mention", "Channel messages that mention you", true, new Sounds.Kind[0]),
-              ("notify_channel", "All channel messages", false, new[] { Sounds.Kind.Channel }),
+              ("notify_channel", "All channel messages", false, new[] { Sounds.Kind.ChannelMessage }),
               ("notify_broadcast", "Broadcasts", true, new[] { Sounds.Kind.Broadcast }),
               ("notify_joins", "People joining and leaving your channel", false,
                new[] { Sounds.Kind.Join, Sounds.Kind.Leave }),
               ("notify_logins", "People logging in and out", false,
-               new[] { Sounds.Kind.Login, Sounds.Kind.Logout }),
+               new[] { Sounds.Kind.UserLoggedIn, Sounds.Kind.UserLoggedOut }),
               ("notify_files", "Files added to or removed from your channel", false,
                new[] { Sounds.Kind.NewFile, Sounds.Kind.FileRemoved }),
               ("notify_transfers", "Uploads and downloads finished or failed", true,
-               new[] { Sounds.Kind.Uploaded, Sounds.Kind.Downloaded, Sounds.Kind.TransferFailed }),
+               new[] { Sounds.Kind.UploadFinished, Sounds.Kind.DownloadFinished, Sounds.Kind.TransferFailed }),
               ("notify_connection", "Kicked or disconnected", true,
                new[] { Sounds.Kind.Kicked, Sounds.Kind.Disconnected }) };
 

@@ -1,0 +1,86 @@
+// Stand-in for capture and playback through the Windows audio session API (WASAPI) and its
+// device change notifications. It opens the stand-in sound devices (StandIn.Devices) by their
+// szDeviceID key; see stubs/TeamTalkSdk/SoundDevices.cs.
+using System;
+using System.IO;
+
+namespace TtCmd
+{
+    /// <summary>Captures from an input in the device's own format: 44.1 kHz mono, 10 ms blocks.</summary>
+    internal sealed class WasapiCapture : IDisposable
+    {
+        public readonly int SampleRate = 44100, Channels = 1;
+        private readonly StandIn.Device device;
+        private readonly Action<short[]> data;
+        private StandIn.Capture capture;
+
+        public WasapiCapture(string deviceId, bool loopback, Action<short[]> data)
+        {
+            device = StandIn.Devices.Find(deviceId);
+            if (device == null)
+                throw new InvalidOperationException("The device " + deviceId + " is not plugged in.");
+            this.data = data;
+        }
+
+        public void Start()
+        {
+            capture = new StandIn.Capture(device, SampleRate, Channels, SampleRate / 100, data);
+        }
+
+        public void Dispose()
+        {
+            capture?.Dispose();
+        }
+
+        /// <summary>Calls back when sound devices are plugged in or unplugged.</summary>
+        public sealed class DeviceWatcher
+        {
+            private readonly FileSystemWatcher watcher;
+
+            public DeviceWatcher(Action changed)
+            {
+                string path = StandIn.Devices.FilePath;
+                watcher = new FileSystemWatcher(Path.GetDirectoryName(path), Path.GetFileName(path));
+                watcher.Changed += (s, e) => changed();
+                watcher.Created += (s, e) => changed();
+                watcher.Deleted += (s, e) => changed();
+                watcher.Renamed += (s, e) => changed();
+                watcher.EnableRaisingEvents = true;
+            }
+        }
+    }
+
+    /// <summary>Plays 48 kHz stereo on an output; null is the default output.</summary>
+    internal sealed class WasapiRender : IDisposable
+    {
+        private readonly StandIn.Device device;
+        private StandIn.Playback playback;
+
+        public WasapiRender(string deviceId, object second)
+        {
+            device = deviceId == null ? StandIn.Devices.Find(StandIn.Devices.DefaultOutput) : StandIn.Devices.Find(deviceId);
+            if (device == null || device.IsInput)
+                throw new InvalidOperationException("The output device is not plugged in.");
+        }
+
+        public void Start()
+        {
+            playback = new StandIn.Playback(device, 48000, 2);
+        }
+
+        public void Write(short[] samples, int count)
+        {
+            playback?.Write(samples, count);
+        }
+
+        public void Write(short[] samples)
+        {
+            Write(samples, samples.Length);
+        }
+
+        public void Dispose()
+        {
+            playback?.Dispose();
+        }
+    }
+}
