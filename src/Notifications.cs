@@ -23,18 +23,21 @@ namespace TtCmd
 
         private static void Show(string text)
         {
-            if (icon == null)
-            {
-                icon = new NotifyIcon { Icon = SystemIcons.Application };
-                // The icon goes again once its balloon has been seen.
-                icon.BalloonTipClosed += (_, __) => icon.Visible = false;
-                icon.BalloonTipClicked += (_, __) => icon.Visible = false;
-            }
+            icon?.Dispose();
             string title = WindowName();
             // The icon's text holds at most 63 characters.
-            icon.Text = title.Length > 63 ? title.Substring(0, 63) : title;
-            icon.Visible = true;
+            icon = new NotifyIcon { Icon = SystemIcons.Application, Text = title.Length > 63 ? title.Substring(0, 63) : title, Visible = true };
             icon.ShowBalloonTip(5000, title, text, ToolTipIcon.Info);
+            // The icon goes once its balloon has had its time, so none is left behind.
+            NotifyIcon shown = icon;
+            var timer = new Timer { Interval = 6000 };
+            timer.Tick += (_, __) =>
+            {
+                timer.Dispose();
+                shown.Dispose();
+                if (icon == shown) icon = null;
+            };
+            timer.Start();
         }
     }
 }

@@ -17,11 +17,12 @@ namespace TtCmd
         static void HandleCommand(string cmdLine)
         {
             string line = cmdLine.Trim();
-            // Accept "/m1 ..." and "/pm1 name message": a number glued to a command is split off from it.
+            // Accept "/m1 ..." and "/pm1 name message": a number glued to a command is split off from it,
+            // unless the whole is a command of its own, such as /input1.
             Match glued = Regex.Match(line, @"^(/[A-Za-z]+)(\d+)(.*)$");
             // Rebuilt as command, space, then the rest, so "/m1" becomes "/m 1" and "/pm1 bob hi"
             // becomes "/pm 1 bob hi" before splitting.
-            if (glued.Success) line = glued.Groups[1].Value + " " + glued.Groups[2].Value + glued.Groups[3].Value;
+            if (glued.Success && !AllCommands.Contains(line.Split(' ')[0].ToLowerInvariant())) line = glued.Groups[1].Value + " " + glued.Groups[2].Value + glued.Groups[3].Value;
             // At most three parts: the command, the first word, and everything after it kept
             // whole, so a message or a nickname with spaces stays in parts[2].
             string[] parts = line.Split(new[] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries).Select(p => p.Trim()).ToArray();

@@ -150,10 +150,45 @@ namespace TtCmd.Tests
         }
 
         public static void Clear() { lock (gate) lines.Clear(); }
+
+        /// <summary>A saved server entry for the server stand-in, as Add Server writes it.</summary>
+        public static JObj Server(ServerFixture server, string user = "admin", string pass = "adminpass", string channel = "")
+        {
+            return new JObj { { "name", "Test" }, { "host", "127.0.0.1" }, { "tcp", (long)server.Port }, { "udp", (long)server.Port },
+                { "user", user }, { "pass", pass }, { "enc", false }, { "channel", channel }, { "channel_pass", "" } };
+        }
+
+        /// <summary>
+        /// Fresh settings with the server saved, then the program connects to it (Main Menu 1)
+        /// and waits at the Message prompt in the root channel.
+        /// </summary>
+        public static Thread Connect(ServerFixture server, string user = "admin", string pass = "adminpass")
+        {
+            var c = Fresh();
+            c.Servers.Add(Server(server, user, pass));
+            c.Save();
+            Clear();
+            var t = Run(() => Call("RunSession", 0));
+            Wait("Joined root channel");
+            Assert.Equal("Message", Prompt());
+            return t;
+        }
+
+        /// <summary>Another person on the server: a second Session with its own settings.</summary>
+        public static Session Other(ServerFixture server, string user, string pass, string channel = "")
+        {
+            var c = new SecureConfig(Path.Combine(Root, Guid.NewGuid().ToString("N")), "x");
+            c.Save();
+            var s = new Session(c, Server(server, user, pass, channel));
+            Assert.True(s.Open());
+            return s;
+        }
+
+        public static Session Session { get { return (Session)Get("session"); } }
     }
 
     /// <summary>The server stand-in, started on a free loopback port with an admin account.</summary>
-    sealed class ServerFixture : IDisposable
+    public sealed class ServerFixture : IDisposable
     {
         public readonly int Port;
         readonly Process process;
@@ -164,12 +199,13 @@ namespace TtCmd.Tests
             l.Start();
             Port = ((IPEndPoint)l.LocalEndpoint).Port;
             l.Stop();
-            string dir = Path.GetDirectoryName(typeof(ServerFixture).Assembly.Location);
+            string dir = Path.GetDirectoryName(new Uri(typeof(ServerFixture).Assembly.CodeBase).LocalPath);
             string exe = Path.GetFullPath(Path.Combine(dir, "../../../../../stubs/TeamTalkServer/bin/Debug/net48/TeamTalkServer.exe"));
             string state = Path.Combine(App.Root, "server-" + Port);
             process = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" {Port} \"{state}\" admin adminpass")
             { UseShellExecute = false, RedirectStandardOutput = true });
-            process.StandardOutput.ReadLine();
+            string said = process.StandardOutput.ReadLine();
+            Assert.True(said != null && said.StartsWith("Listening"), exe + ": " + said);
         }
 
         public void Dispose()

@@ -19,7 +19,11 @@ namespace TtCmd.Tests
             Environment.SetEnvironmentVariable("TT_SOUND_DIR", folder);
         }
 
-        public void Dispose() { Environment.SetEnvironmentVariable("TT_SOUND_DIR", oldFolder); }
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("TT_SOUND_DIR", oldFolder);
+            Directory.Delete(folder, true);
+        }
 
         // How strongly frequency f is in one channel of interleaved stereo (its amplitude).
         static double Level(short[] s, int ch, double f)
