@@ -588,6 +588,7 @@ namespace TtCmd
             bool told = false;
             try
             {
+                string running = ArtifactInfo(exePath);
                 watcher = new FileSystemWatcher(dir, Path.GetFileName(exePath)) { NotifyFilter = NotifyFilters.FileName | NotifyFilters.Size | NotifyFilters.LastWrite };
                 FileSystemEventHandler mine = (sender, e) =>
                 {
@@ -600,7 +601,7 @@ namespace TtCmd
                         if (!File.Exists(file) || File.GetLastWriteTimeUtc(file) == started) return;
                         // The same build information as the running file means nothing new has
                         // come, whatever the time says.
-                        if (ArtifactInfo(file) == ArtifactInfo(exePath)) return;
+                        if (ArtifactInfo(file) == running) return;
                         // Told at most once per run, and never when an update is already being
                         // handled.
                         if (told || Updated()) return;
