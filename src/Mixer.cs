@@ -81,10 +81,12 @@ namespace TtCmd
                 }
                 src.RemoveRange(0, (int)pos * 2);
                 position[slot] = pos - (int)pos;
-                // Other inputs may not lag or run ahead by more than a few blocks.
-                if (slot != 0 && dst.Count > 8 * Frames)
-                    dst.RemoveRange(0, dst.Count - 4 * Frames);
-                while (mixed[0].Count >= 2 * Frames)
+                // Other inputs may not run ahead by more than a few blocks. A block is mixed
+                // once every input has one, or without the late ones when the first is four
+                // blocks ahead, so a late capture leaves no gap.
+                if (slot != 0 && dst.Count > 16 * Frames)
+                    dst.RemoveRange(0, dst.Count - 8 * Frames);
+                while (mixed[0].Count >= 8 * Frames || mixed[0].Count >= 2 * Frames && mixed.All(m => m.Count >= 2 * Frames))
                     Mix();
             }
         }

@@ -419,13 +419,13 @@ namespace TtCmd
                     case "hear":
                         if (hear)
                         {
-                            s.Tt.DoUnsubscribe(userId,
-                                Subscription.SUBSCRIBE_VOICE);
+                            s.Run(() => s.Tt.DoUnsubscribe(userId,
+                                Subscription.SUBSCRIBE_VOICE));
                         }
                         else
                         {
-                            s.Tt.DoSubscribe(userId,
-                                Subscription.SUBSCRIBE_VOICE);
+                            s.Run(() => s.Tt.DoSubscribe(userId,
+                                Subscription.SUBSCRIBE_VOICE));
                         }
                         // hear still holds the state from before the toggle, so the message
                         // reports the new state.

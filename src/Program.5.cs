@@ -455,7 +455,7 @@ namespace TtCmd
             catch { }
             // Used when the shell call fails or gives nothing: a Downloads folder under the user's
             // profile.
-            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
+            return Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads")).FullName;
         }
 
         // A path in the folder that does not hold such a file already.
@@ -484,6 +484,7 @@ namespace TtCmd
             {
                 if (t.nStatus == FileTransferStatus.FILETRANSFER_ACTIVE)
                 {
+                    if (cancelledTransfers.Contains(t.nTransferID)) return;
                     // The start sound plays only the first time a transfer ID is seen, not on
                     // every progress update.
                     if (!transfers.ContainsKey(t.nTransferID)) Sounds.Play(Sounds.Kind.TransferStarted);

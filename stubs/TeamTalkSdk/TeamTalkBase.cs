@@ -50,7 +50,13 @@ namespace BearWare
         readonly HashSet<int> mutedUsers = new HashSet<int>();
         readonly HashSet<int> blockEvents = new HashSet<int>();
         readonly Dictionary<int, Queue<short[]>> blocks = new Dictionary<int, Queue<short[]>>();
+        // Received voice waiting to be played, per user; a user is played once two blocks are
+        // queued, so people talking at once are mixed and a late packet leaves no gap.
+        readonly Dictionary<int, List<short>> playing = new Dictionary<int, List<short>>();
+        readonly HashSet<int> primed = new HashSet<int>();
+        int playGeneration;
         AudioPreprocessor preprocess;
+        double agcGain = 1;
 
         public TeamTalkBase(bool poll) { }
 
@@ -183,6 +189,9 @@ namespace BearWare
                     case "ok": Post(ClientEvent.CLIENTEVENT_CMD_SUCCESS, p.Id); return;
                     case "error":
                         Post(ClientEvent.CLIENTEVENT_CMD_ERROR, p.Id, new ClientErrorMsg { nErrorNo = p.Arg<int>(0), szErrorMsg = p.Arg<string>(1) });
+                        // A transfer the server refused ends there.
+                        if (transfers.ContainsKey(p.Id))
+                            End(p.Id, FileTransferStatus.FILETRANSFER_ERROR);
                         return;
                     case "channel": var ch = p.Arg<Channel>(0); channels[ch.nChannelID] = ch; return;
                     case "channelgone": channels.Remove(p.Arg<int>(0)); files.Remove(p.Arg<int>(0)); return;
@@ -275,15 +284,20 @@ namespace BearWare
             long size;
             try { size = new FileInfo(localPath).Length; }
             catch (Exception) { return -1; }
-            int id = Command("upload", channelId, Path.GetFileName(localPath), size);
-            if (id < 0)
-                return id;
+            string name = Path.GetFileName(localPath);
+            int id;
+            // Kept before the server's answer can come, so a refusal finds the transfer.
             lock (sync)
+            {
+                id = Command("upload", channelId, name, size);
+                if (id < 0)
+                    return id;
                 transfers[id] = new FileTransfer
                 {
                     nTransferID = id, nChannelID = channelId, szLocalFilePath = localPath,
-                    szRemoteFileName = Path.GetFileName(localPath), nFileSize = size, nStatus = FileTransferStatus.FILETRANSFER_ACTIVE
+                    szRemoteFileName = name, nFileSize = size, nStatus = FileTransferStatus.FILETRANSFER_ACTIVE
                 };
+            }
             // The chunks follow the command once the server has taken it.
             new Thread(() =>
             {
@@ -297,7 +311,7 @@ namespace BearWare
                         {
                             n = fs.Read(buf, 0, buf.Length);
                             bool last = fs.Position >= fs.Length;
-                            if (!Progress(id, n, last))
+                            if (!Progress(id, n, false))
                             {
                                 Send("abort", id);
                                 return;
@@ -305,7 +319,13 @@ namespace BearWare
                             if (Send("upchunk", id, buf.Take(n).ToArray(), last) < 0)
                                 throw new IOException();
                             if (last)
+                            {
+                                // Finished once the server lists the file in the channel.
+                                for (int i = 0; i < 1000 && !Listed(channelId, name); i++)
+                                    Thread.Sleep(10);
+                                End(id, Listed(channelId, name) ? FileTransferStatus.FILETRANSFER_FINISHED : FileTransferStatus.FILETRANSFER_ERROR);
                                 return;
+                            }
                             Thread.Sleep(20);
                         }
                     }
@@ -313,6 +333,12 @@ namespace BearWare
                 catch (Exception) { End(id, FileTransferStatus.FILETRANSFER_ERROR); }
             }) { IsBackground = true }.Start();
             return id;
+        }
+
+        bool Listed(int channelId, string name)
+        {
+            lock (sync)
+                return files.TryGetValue(channelId, out var list) && list.Any(f => f.szFileName == name);
         }
 
         public int DoRecvFile(int channelId, int fileId, string localPath)
@@ -359,11 +385,12 @@ namespace BearWare
                     return false;
                 t.nTransferred += bytes;
                 transfers[id] = t;
+                // Posted under the lock, so no progress comes after the transfer's end.
+                if (!last)
+                    Post(ClientEvent.CLIENTEVENT_FILETRANSFER, id, t);
             }
             if (last)
                 End(id, FileTransferStatus.FILETRANSFER_FINISHED);
-            else
-                Post(ClientEvent.CLIENTEVENT_FILETRANSFER, id, t);
             return true;
         }
 
@@ -376,9 +403,9 @@ namespace BearWare
                     return;
                 transfers.Remove(id);
                 if (downloads.TryGetValue(id, out var fs)) { fs.Dispose(); downloads.Remove(id); }
+                t.nStatus = status;
+                Post(ClientEvent.CLIENTEVENT_FILETRANSFER, id, t);
             }
-            t.nStatus = status;
-            Post(ClientEvent.CLIENTEVENT_FILETRANSFER, id, t);
         }
 
         public bool CancelFileTranfer(int transferId)
@@ -553,7 +580,55 @@ namespace BearWare
                 playback?.Dispose();
                 playback = null;
                 outputDevice = d != null && !d.IsInput ? d : null;
-                return outputDevice != null;
+                if (outputDevice == null)
+                    return false;
+                int generation = ++playGeneration;
+                new Thread(() => Player(generation)) { IsBackground = true, Name = "Stand-in playback" }.Start();
+                return true;
+            }
+        }
+
+        /// <summary>
+        /// Every 10 ms, mixes a block from each user with voice queued, at the user's volume and
+        /// the output volume, and plays it; a muted user's block is left out.
+        /// </summary>
+        void Player(int generation)
+        {
+            const int Block = 960;
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            for (long tick = 1; ; tick++)
+            {
+                lock (sync)
+                {
+                    if (generation != playGeneration || outputDevice == null)
+                        return;
+                    foreach (var p in playing)
+                        if (p.Value.Count >= 2 * Block)
+                            primed.Add(p.Key);
+                    if (primed.Any(u => playing[u].Count >= Block))
+                    {
+                        var sum = new int[Block];
+                        foreach (int u in primed.ToList())
+                        {
+                            List<short> q = playing[u];
+                            if (q.Count < Block)
+                            {
+                                primed.Remove(u);
+                                continue;
+                            }
+                            long gain = mutedUsers.Contains(u) ? 0 : (long)(userVolume.TryGetValue(u, out int v) ? v : 1000) * outputVolume;
+                            for (int i = 0; i < Block; i++)
+                                sum[i] += (int)(q[i] * gain / 1000000);
+                            q.RemoveRange(0, Block);
+                        }
+                        if (playback == null)
+                            playback = new Playback(outputDevice, 48000, 2);
+                        playback.Write(sum.Select(v => (short)Math.Max(short.MinValue, Math.Min(short.MaxValue, v))).ToArray(), Block);
+                    }
+                }
+                int wait = (int)(tick * 10 - clock.ElapsedMilliseconds);
+                if (wait > 0)
+                    Thread.Sleep(wait);
             }
         }
 
@@ -577,6 +652,8 @@ namespace BearWare
                 playback?.Dispose();
                 playback = null;
                 outputDevice = null;
+                playing.Clear();
+                primed.Clear();
             }
             return true;
         }
@@ -640,6 +717,7 @@ namespace BearWare
 
         void SendVoice(int streamId, short[] samples)
         {
+            Preprocess(samples);
             int sent = Send("voice", 0, streamId, samples);
             lock (sync)
             {
@@ -648,6 +726,28 @@ namespace BearWare
                 if (samples.Length > 0 && blockEvents.Contains(LocalStream))
                     Queue(LocalStream, samples);
             }
+        }
+
+        /// <summary>
+        /// The preprocessor's automatic gain on stereo voice about to be sent: the level is moved
+        /// toward 8000 RMS, rising at most nMaxIncDBSec a second. The stand-in devices give clean
+        /// tones, so denoising and echo cancellation have nothing to take out.
+        /// </summary>
+        void Preprocess(short[] samples)
+        {
+            AudioPreprocessor p = preprocess;
+            if (p.nPreprocessor != AudioPreprocessorType.SPEEXDSP_AUDIOPREPROCESSOR || !p.speexdsp.bEnableAGC)
+            {
+                agcGain = 1;
+                return;
+            }
+            double rms = samples.Length == 0 ? 0 : Math.Sqrt(samples.Average(v => (double)v * v));
+            if (rms < 1)
+                return;
+            double rise = Math.Pow(10, p.speexdsp.nMaxIncDBSec * (samples.Length / 2 / 48000.0) / 20);
+            agcGain = Math.Min(8000 / rms, agcGain * rise);
+            for (int i = 0; i < samples.Length; i++)
+                samples[i] = (short)Math.Max(short.MinValue, Math.Min(short.MaxValue, samples[i] * agcGain));
         }
 
         /// <summary>Voice from the server: to the audio block event, or played.</summary>
@@ -667,15 +767,14 @@ namespace BearWare
                 Queue(userId, samples);
                 return;
             }
-            if (mutedUsers.Contains(userId) || outputDevice == null)
+            if (outputDevice == null)
                 return;
-            long gain = (long)(userVolume.TryGetValue(userId, out int v) ? v : 1000) * outputVolume;
-            var output = new short[samples.Length];
-            for (int i = 0; i < samples.Length; i++)
-                output[i] = (short)Math.Max(short.MinValue, Math.Min(short.MaxValue, samples[i] * gain / 1000000));
-            if (playback == null)
-                playback = new Playback(outputDevice, 48000, 2);
-            playback.Write(output, output.Length);
+            if (!playing.TryGetValue(userId, out var queued))
+                playing[userId] = queued = new List<short>();
+            queued.AddRange(samples);
+            // At most a fifth of a second is held, so a stall cannot build up delay.
+            if (queued.Count > 19200)
+                queued.RemoveRange(0, queued.Count - 19200);
         }
 
         void Queue(int userId, short[] samples)

@@ -43,7 +43,9 @@ namespace StandIn
         public TcpClient Tcp;
         public Stream Net;
         public volatile bool LoggedIn;
-        public int Id, ChannelId, Seq;
+        public int Id, ChannelId;
+        /// <summary>How many voice packets this client was sent, by the sender's user id.</summary>
+        public Dictionary<int, int> Heard = new Dictionary<int, int>();
         public string Nick = "", Ip = "", ClientName = "";
         public UserAccount Acc;
         /// <summary>What this client subscribes to, by user id.</summary>
@@ -498,10 +500,14 @@ namespace StandIn
             if (c.ChannelId == 0 || !Has(c, UserRight.USERRIGHT_TRANSMIT_VOICE)
                 || !MayTransmit(c, chans[c.ChannelId], StreamType.STREAMTYPE_VOICE))
                 return;
-            int seq = ++c.Seq;
+            // Numbered for each listener, so what was never sent to one does not count as lost.
             foreach (var o in Online())
                 if (o.ChannelId == c.ChannelId && o.Subs.TryGetValue(c.Id, out var s) && (s & Subscription.SUBSCRIBE_VOICE) != 0)
+                {
+                    o.Heard.TryGetValue(c.Id, out int seq);
+                    o.Heard[c.Id] = ++seq;
                     Send(o, "voice", 0, c.Id, streamId, seq, samples);
+                }
         }
 
         /// <summary>In a classroom channel with a transmit list, only those listed for the kind.</summary>
