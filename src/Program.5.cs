@@ -455,7 +455,9 @@ namespace TtCmd
             catch { }
             // Used when the shell call fails or gives nothing: a Downloads folder under the user's
             // profile.
-            return Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads")).FullName;
+            string downloads = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
+            try { Directory.CreateDirectory(downloads); } catch { }
+            return downloads;
         }
 
         // A path in the folder that does not hold such a file already.

@@ -694,7 +694,7 @@ namespace TtCmd
             loginDone.Reset();
             loginOk = false;
             synced = false;
-            loginCmd = Tt.DoLoginEx(Nickname, username, password, "ttcmd");
+            lock (waits) loginCmd = Tt.DoLoginEx(Nickname, username, password, "ttcmd");
             return loginDone.Wait(10000) && loginOk;
         }
 
@@ -942,8 +942,9 @@ namespace TtCmd
                 case ClientEvent.CLIENTEVENT_CMD_SUCCESS:
                     // Announcements stay off until the login command succeeds. Users and files the
                     // server reports while syncing are therefore not announced.
-                    if (msg.nSource == loginCmd)
-                        synced = true;
+                    lock (waits)
+                        if (msg.nSource == loginCmd)
+                            synced = true;
                     Finished(msg.nSource, true);
                     break;
                 case ClientEvent.CLIENTEVENT_CMD_USERACCOUNT:

@@ -32,20 +32,33 @@ namespace TtCmd
             capture?.Dispose();
         }
 
-        /// <summary>Calls back when sound devices are plugged in or unplugged.</summary>
+        /// <summary>
+        /// Calls back when sound devices are plugged in or unplugged: the devices file is read
+        /// four times a second and each change in it is told.
+        /// </summary>
         public sealed class DeviceWatcher
         {
-            private readonly FileSystemWatcher watcher;
+            private readonly System.Threading.Timer timer;
+            private string last;
 
             public DeviceWatcher(Action changed)
             {
                 string path = StandIn.Devices.FilePath;
-                watcher = new FileSystemWatcher(Path.GetDirectoryName(path), Path.GetFileName(path));
-                watcher.Changed += (s, e) => changed();
-                watcher.Created += (s, e) => changed();
-                watcher.Deleted += (s, e) => changed();
-                watcher.Renamed += (s, e) => changed();
-                watcher.EnableRaisingEvents = true;
+                last = Read(path);
+                timer = new System.Threading.Timer(_ =>
+                {
+                    string now = Read(path);
+                    if (now == null || now == last)
+                        return;
+                    last = now;
+                    changed();
+                }, null, 250, 250);
+            }
+
+            private static string Read(string path)
+            {
+                try { return File.ReadAllText(path); }
+                catch (IOException) { return null; }
             }
         }
     }

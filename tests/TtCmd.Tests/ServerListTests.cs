@@ -331,6 +331,7 @@ namespace TtCmd.Tests
             {
                 App.Command("/tray on").Join();
                 App.Wait("Minimize to the notification area on.");
+                App.Form.Invoke(new Action(() => { }));
                 // Minimizing asks this; Xvfb has no window manager to minimize the window itself.
                 Assert.True(tray.Visible && App.Form.MinimizeToTray());
                 App.Command("/tray off").Join();
