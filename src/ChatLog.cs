@@ -8,8 +8,7 @@ namespace TtCmd
     internal static class ChatLog
     {
         public static Func<bool> Enabled = () => false;
-        internal static readonly string Folder = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ttcmd", "logs");
+        internal static string Folder { get { return Path.Combine(Program.SettingsDir, "logs"); } }
         private static readonly object gate = new object();
 
         public static void Write(string serverName, string line)

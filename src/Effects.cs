@@ -10,7 +10,7 @@ namespace TtCmd
     {
         public static readonly double[] Bands = { 31, 62, 125, 250, 500, 1000, 2000, 4000, 8000, 16000 };
 
-        // Per band: b0, b1, b2, a1, a2 (normalized); null while every band is flat.
+        // Per band: b0, b1, b2, a1, a2 (normalized), null for a flat band; null before Set.
         private double[][] coefs;
         // Per band and channel: the two input and two output samples before this one.
         private readonly double[,,] state = new double[10, 2, 4];

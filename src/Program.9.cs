@@ -18,6 +18,8 @@ namespace TtCmd
                 return FileVersionInfo.GetVersionInfo(path).FileVersion + " " + Convert.ToBase64String(sha.ComputeHash(file));
         }
 
+        internal static string SettingsDir { get { return settingsDir; } }
+
         // True once this process has installed an update itself.
         static bool Updated() { return Updater.Installed; }
 

@@ -174,9 +174,12 @@ namespace BearWare
 
         int Command(string cmd, params object[] args)
         {
-            if (stream == null)
-                return -1;
             return Send(cmd, Interlocked.Increment(ref nextCmd), args);
+        }
+
+        static short Clip(double v)
+        {
+            return (short)Math.Max(short.MinValue, Math.Min(short.MaxValue, v));
         }
 
         /// <summary>Keeps what a packet tells, then hands events on.</summary>
@@ -472,7 +475,8 @@ namespace BearWare
 
         public int GetChannelIDFromPath(string path)
         {
-            string want = "/" + (path ?? "").Trim('/') + (path.Trim('/') == "" ? "" : "/");
+            string name = (path ?? "").Trim('/');
+            string want = name == "" ? "/" : "/" + name + "/";
             lock (sync)
                 foreach (int id in channels.Keys.ToList())
                 {
@@ -623,7 +627,7 @@ namespace BearWare
                         }
                         if (playback == null)
                             playback = new Playback(outputDevice, 48000, 2);
-                        playback.Write(sum.Select(v => (short)Math.Max(short.MinValue, Math.Min(short.MaxValue, v))).ToArray(), Block);
+                        playback.Write(sum.Select(v => Clip(v)).ToArray(), Block);
                     }
                 }
                 int wait = (int)(tick * 10 - clock.ElapsedMilliseconds);
@@ -697,7 +701,7 @@ namespace BearWare
                 {
                     int gain = inputGain;
                     for (int i = 0; i < block.Length; i++)
-                        block[i] = (short)Math.Max(short.MinValue, Math.Min(short.MaxValue, block[i] * gain / 1000));
+                        block[i] = Clip(block[i] * gain / 1000);
                     SendVoice(stream, block);
                 });
                 return true;
@@ -747,7 +751,7 @@ namespace BearWare
             double rise = Math.Pow(10, p.speexdsp.nMaxIncDBSec * (samples.Length / 2 / 48000.0) / 20);
             agcGain = Math.Min(8000 / rms, agcGain * rise);
             for (int i = 0; i < samples.Length; i++)
-                samples[i] = (short)Math.Max(short.MinValue, Math.Min(short.MaxValue, samples[i] * agcGain));
+                samples[i] = Clip(samples[i] * agcGain);
         }
 
         /// <summary>Voice from the server: to the audio block event, or played.</summary>
