@@ -245,6 +245,8 @@ namespace TtCmd
                 {
                     using (var dlg = new SaveFileDialog { Title = title, Filter = filter, FileName = fileName, OverwritePrompt = true })
                         if (dlg.ShowDialog(this) == DialogResult.OK) chosen = dlg.FileName;
+                    // Under Mono without a window manager, keys reach no control until one takes focus again.
+                    ActiveControl?.Focus();
                 }));
             }
             catch { }
@@ -317,6 +319,8 @@ namespace TtCmd
                 {
                     using (var dlg = new OpenFileDialog { Title = title, CheckFileExists = true, Filter = filter })
                         if (dlg.ShowDialog(this) == DialogResult.OK) chosen = dlg.FileName;
+                    // Under Mono without a window manager, keys reach no control until one takes focus again.
+                    ActiveControl?.Focus();
                 }));
             }
             catch { }

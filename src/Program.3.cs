@@ -412,6 +412,8 @@ namespace TtCmd
             // Deleting the auto-login server itself turns auto-reconnect off.
             if (auto == n) { S["auto_login_idx"] = -1L; S["auto_reconnect"] = false; }
             else if (auto > n) S["auto_login_idx"] = (long)(auto - 1);
+            if (sessionServer == n) sessionServer = -1;
+            else if (sessionServer > n) sessionServer--;
             config.Save();
             Out.Print("Deleted " + name + ".");
             return true;

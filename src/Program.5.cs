@@ -85,7 +85,7 @@ namespace TtCmd
                                 s.Tt.DoChangeNickname(nick);
                                 // The nickname is stored both for the connected server and as the
                                 // general default, then written to disk at once.
-                                Server(sessionServer)["nickname"] = nick; S["nickname"] = nick; config.Save();
+                                if (sessionServer >= 0) Server(sessionServer)["nickname"] = nick; S["nickname"] = nick; config.Save();
                                 Out.Print("Nickname changed to " + nick);
                                 break;
                             case "/subscribe":
