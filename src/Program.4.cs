@@ -132,7 +132,7 @@ namespace TtCmd
             {
                 // Errors from the XML loader or the link parser are caught below and reported.
                 imported = what.StartsWith("tt://", StringComparison.OrdinalIgnoreCase)
-                    ? new List<JObj> { FromLink(what) }.Where(s => s.Str("host") != "").ToList()
+                    ? new List<JObj> { FromLink(what) }
                     : FromTtFile(what);
             }
             catch (Exception e) { Out.Print("Could not read that: " + e.Message); return; }

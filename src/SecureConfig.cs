@@ -11,8 +11,10 @@ namespace TtCmd
     // password and the random salt in tt_salt.bin.
     internal sealed class SecureConfig
     {
-        public JObj Settings { get; private set; } = Defaults();
-        public List<object> Servers { get; private set; } = new List<object>();
+        private JObj settings = Defaults();
+        private List<object> servers = new List<object>();
+        public JObj Settings { get { return settings; } }
+        public List<object> Servers { get { return servers; } }
 
         private readonly string folder, password;
         private byte[] key;
@@ -56,11 +58,9 @@ namespace TtCmd
                 using (var aes = Aes.Create())
                 using (var dec = aes.CreateDecryptor(k, data.Take(16).ToArray()))
                     text = Encoding.UTF8.GetString(dec.TransformFinalBlock(data, 16, data.Length - 16));
-                if (!(Json.Parse(text) is JObj all) || !(all["settings"] is JObj settings) || !(all["servers"] is List<object> servers))
+                if (!(Json.Parse(text) is JObj all) || !(all["settings"] is JObj loaded) || !(all["servers"] is List<object> list))
                     return false;
-                // Settings added since the file was written start from their defaults.
-                foreach (var kv in Defaults()) if (!settings.Has(kv.Key)) settings[kv.Key] = kv.Value;
-                lock (gate) { key = k; Settings = settings; Servers = servers; }
+                lock (gate) { key = k; settings = loaded; servers = list; }
                 return true;
             }
             catch { return false; }

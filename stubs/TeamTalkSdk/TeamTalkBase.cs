@@ -17,46 +17,46 @@ namespace BearWare
     public class TeamTalkBase : IDisposable
     {
         public const int TT_STRLEN = 512;
-        const int LocalStream = 4098;
+        private const int LocalStream = 4098;
 
         // There is no native instance; the program reads this field by reflection.
         private IntPtr m_ttInst = IntPtr.Zero;
 
-        readonly BlockingCollection<TTMessage> events = new BlockingCollection<TTMessage>();
-        readonly object sync = new object();
-        TcpClient client;
-        NetworkStream stream;
-        int nextCmd;
+        private readonly BlockingCollection<TTMessage> events = new BlockingCollection<TTMessage>();
+        private readonly object sync = new object();
+        private TcpClient client;
+        private NetworkStream stream;
+        private int nextCmd;
         // What the server has told this client.
-        readonly Dictionary<int, Channel> channels = new Dictionary<int, Channel>();
-        readonly Dictionary<int, User> users = new Dictionary<int, User>();
-        readonly Dictionary<int, List<RemoteFile>> files = new Dictionary<int, List<RemoteFile>>();
-        readonly Dictionary<int, int[]> operators = new Dictionary<int, int[]>();
-        readonly Dictionary<int, FileTransfer> transfers = new Dictionary<int, FileTransfer>();
-        readonly Dictionary<int, FileStream> downloads = new Dictionary<int, FileStream>();
-        readonly Dictionary<int, UserStatistics> userStats = new Dictionary<int, UserStatistics>();
-        readonly Dictionary<int, int> lastSeq = new Dictionary<int, int>();
-        UserAccount myAccount;
-        ServerProperties props;
-        int myUserId;
-        ClientStatistics stats;
-        Timer pinger;
+        private readonly Dictionary<int, Channel> channels = new Dictionary<int, Channel>();
+        private readonly Dictionary<int, User> users = new Dictionary<int, User>();
+        private readonly Dictionary<int, List<RemoteFile>> files = new Dictionary<int, List<RemoteFile>>();
+        private readonly Dictionary<int, int[]> operators = new Dictionary<int, int[]>();
+        private readonly Dictionary<int, FileTransfer> transfers = new Dictionary<int, FileTransfer>();
+        private readonly Dictionary<int, FileStream> downloads = new Dictionary<int, FileStream>();
+        private readonly Dictionary<int, UserStatistics> userStats = new Dictionary<int, UserStatistics>();
+        private readonly Dictionary<int, int> lastSeq = new Dictionary<int, int>();
+        private UserAccount myAccount;
+        private ServerProperties props;
+        private int myUserId;
+        private ClientStatistics stats;
+        private Timer pinger;
         // Sound.
-        Device inputDevice, outputDevice;
-        Playback playback;
-        Capture capture;
-        int inputGain = 1000, outputVolume = 1000, txStream;
-        readonly Dictionary<int, int> userVolume = new Dictionary<int, int>();
-        readonly HashSet<int> mutedUsers = new HashSet<int>();
-        readonly HashSet<int> blockEvents = new HashSet<int>();
-        readonly Dictionary<int, Queue<short[]>> blocks = new Dictionary<int, Queue<short[]>>();
+        private Device inputDevice, outputDevice;
+        private Playback playback;
+        private Capture capture;
+        private int inputGain = 1000, outputVolume = 1000, txStream;
+        private readonly Dictionary<int, int> userVolume = new Dictionary<int, int>();
+        private readonly HashSet<int> mutedUsers = new HashSet<int>();
+        private readonly HashSet<int> blockEvents = new HashSet<int>();
+        private readonly Dictionary<int, Queue<short[]>> blocks = new Dictionary<int, Queue<short[]>>();
         // Received voice waiting to be played, per user; a user is played once two blocks are
         // queued, so people talking at once are mixed and a late packet leaves no gap.
-        readonly Dictionary<int, List<short>> playing = new Dictionary<int, List<short>>();
-        readonly HashSet<int> primed = new HashSet<int>();
-        int playGeneration;
-        AudioPreprocessor preprocess;
-        double agcGain = 1;
+        private readonly Dictionary<int, List<short>> playing = new Dictionary<int, List<short>>();
+        private readonly HashSet<int> primed = new HashSet<int>();
+        private int playGeneration;
+        private AudioPreprocessor preprocess;
+        private double agcGain = 1;
 
         public TeamTalkBase(bool poll) { }
 
@@ -70,7 +70,7 @@ namespace BearWare
         /// <summary>Event mode's dispatch; the program polls and registers no handlers.</summary>
         public bool ProcessMsg(TTMessage msg) { return msg.nClientEvent != ClientEvent.CLIENTEVENT_NONE; }
 
-        void Post(ClientEvent e, int source, object data = null)
+        private void Post(ClientEvent e, int source, object data = null)
         {
             TTType type = data is User ? TTType.__USER : data is TextMessage ? TTType.__TEXTMESSAGE
                 : data is RemoteFile ? TTType.__REMOTEFILE : data is UserAccount ? TTType.__USERACCOUNT
@@ -102,7 +102,7 @@ namespace BearWare
                     pinger = new Timer(_ => Send("ping", 0, DateTime.UtcNow.Ticks), null, 0, 1000);
                     Receive(c, stream);
                 }
-                catch (Exception)
+                catch
                 {
                     bool mine;
                     lock (sync) mine = client == c && stream == null;
@@ -131,7 +131,7 @@ namespace BearWare
             return c != null;
         }
 
-        void Receive(TcpClient c, NetworkStream s)
+        private void Receive(TcpClient c, NetworkStream s)
         {
             try
             {
@@ -155,7 +155,7 @@ namespace BearWare
                 Post(ClientEvent.CLIENTEVENT_CON_LOST, 0);
         }
 
-        int Send(string cmd, int id, params object[] args)
+        private int Send(string cmd, int id, params object[] args)
         {
             NetworkStream s;
             lock (sync)
@@ -169,10 +169,10 @@ namespace BearWare
                     stats.nUdpBytesSent += n;
                 return id;
             }
-            catch (Exception) { return -1; }
+            catch { return -1; }
         }
 
-        int Command(string cmd, params object[] args)
+        private int Command(string cmd, params object[] args)
         {
             return Send(cmd, Interlocked.Increment(ref nextCmd), args);
         }
@@ -183,7 +183,7 @@ namespace BearWare
         }
 
         /// <summary>Keeps what a packet tells, then hands events on.</summary>
-        void Apply(Packet p)
+        private void Apply(Packet p)
         {
             lock (sync)
             {
@@ -286,7 +286,7 @@ namespace BearWare
         {
             long size;
             try { size = new FileInfo(localPath).Length; }
-            catch (Exception) { return -1; }
+            catch { return -1; }
             string name = Path.GetFileName(localPath);
             int id;
             // Kept before the server's answer can come, so a refusal finds the transfer.
@@ -333,12 +333,12 @@ namespace BearWare
                         }
                     }
                 }
-                catch (Exception) { End(id, FileTransferStatus.FILETRANSFER_ERROR); }
+                catch { End(id, FileTransferStatus.FILETRANSFER_ERROR); }
             }) { IsBackground = true }.Start();
             return id;
         }
 
-        bool Listed(int channelId, string name)
+        private bool Listed(int channelId, string name)
         {
             lock (sync)
                 return files.TryGetValue(channelId, out var list) && list.Any(f => f.szFileName == name);
@@ -353,7 +353,7 @@ namespace BearWare
                 return -1;
             FileStream fs;
             try { fs = File.Create(localPath); }
-            catch (Exception) { return -1; }
+            catch { return -1; }
             lock (sync)
             {
                 int id = Command("download", channelId, fileId);
@@ -368,7 +368,7 @@ namespace BearWare
             }
         }
 
-        void Chunk(int id, byte[] data, bool last)
+        private void Chunk(int id, byte[] data, bool last)
         {
             if (!downloads.TryGetValue(id, out var fs))
                 return;
@@ -379,7 +379,7 @@ namespace BearWare
         }
 
         /// <summary>Counts a chunk; false when the transfer was cancelled.</summary>
-        bool Progress(int id, int bytes, bool last)
+        private bool Progress(int id, int bytes, bool last)
         {
             FileTransfer t;
             lock (sync)
@@ -397,7 +397,7 @@ namespace BearWare
             return true;
         }
 
-        void End(int id, FileTransferStatus status)
+        private void End(int id, FileTransferStatus status)
         {
             FileTransfer t;
             lock (sync)
@@ -555,8 +555,8 @@ namespace BearWare
         {
             devices = Devices.List().Select(d => new SoundDevice
             {
-                nDeviceID = d.Id, szDeviceID = d.Key, szDeviceName = d.Name, nSoundSystem = SoundSystem.SOUNDSYSTEM_WASAPI,
-                nMaxInputChannels = d.IsInput ? 2 : 0, nMaxOutputChannels = d.IsInput ? 0 : 2, nDefaultSampleRate = 48000
+                nDeviceID = d.Id, szDeviceID = d.Key, szDeviceName = d.Name,
+                nMaxInputChannels = d.IsInput ? 2 : 0, nMaxOutputChannels = d.IsInput ? 0 : 2
             }).ToArray();
             return true;
         }
@@ -596,7 +596,7 @@ namespace BearWare
         /// Every 10 ms, mixes a block from each user with voice queued, at the user's volume and
         /// the output volume, and plays it; a muted user's block is left out.
         /// </summary>
-        void Player(int generation)
+        private void Player(int generation)
         {
             const int Block = 960;
             var clock = System.Diagnostics.Stopwatch.StartNew();
@@ -719,7 +719,7 @@ namespace BearWare
             return stream != null;
         }
 
-        void SendVoice(int streamId, short[] samples)
+        private void SendVoice(int streamId, short[] samples)
         {
             Preprocess(samples);
             int sent = Send("voice", 0, streamId, samples);
@@ -737,7 +737,7 @@ namespace BearWare
         /// toward 8000 RMS, rising at most nMaxIncDBSec a second. The stand-in devices give clean
         /// tones, so denoising and echo cancellation have nothing to take out.
         /// </summary>
-        void Preprocess(short[] samples)
+        private void Preprocess(short[] samples)
         {
             AudioPreprocessor p = preprocess;
             if (p.nPreprocessor != AudioPreprocessorType.SPEEXDSP_AUDIOPREPROCESSOR || !p.speexdsp.bEnableAGC)
@@ -755,7 +755,7 @@ namespace BearWare
         }
 
         /// <summary>Voice from the server: to the audio block event, or played.</summary>
-        void Voice(int userId, int seq, short[] samples)
+        private void Voice(int userId, int seq, short[] samples)
         {
             stats.nVoiceBytesRecv += samples.Length * 2;
             userStats.TryGetValue(userId, out var us);
@@ -781,7 +781,7 @@ namespace BearWare
                 queued.RemoveRange(0, queued.Count - 19200);
         }
 
-        void Queue(int userId, short[] samples)
+        private void Queue(int userId, short[] samples)
         {
             if (!blocks.TryGetValue(userId, out var q))
                 blocks[userId] = q = new Queue<short[]>();

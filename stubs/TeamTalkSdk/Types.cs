@@ -16,7 +16,7 @@ namespace BearWare
         CLIENTEVENT_CMD_BANNEDUSER, CLIENTEVENT_FILETRANSFER, CLIENTEVENT_USER_AUDIOBLOCK,
     }
 
-    public enum TTType { __NONE, __USER, __CHANNEL, __CLIENTERRORMSG, __TEXTMESSAGE, __REMOTEFILE, __USERACCOUNT, __BANNEDUSER, __FILETRANSFER, __SERVERPROPERTIES }
+    public enum TTType { __NONE, __USER, __CLIENTERRORMSG, __TEXTMESSAGE, __REMOTEFILE, __USERACCOUNT, __BANNEDUSER, __FILETRANSFER }
 
     [Flags]
     public enum UserRight : uint
@@ -48,7 +48,7 @@ namespace BearWare
     public enum StreamType : uint { STREAMTYPE_NONE = 0, STREAMTYPE_VOICE = 1 << 0, STREAMTYPE_CHANNELMSG = 1 << 1 }
 
     [Flags]
-    public enum Subscription : uint { SUBSCRIBE_NONE = 0, SUBSCRIBE_USER_MSG = 1 << 0, SUBSCRIBE_CHANNEL_MSG = 1 << 1, SUBSCRIBE_VOICE = 1 << 2 }
+    public enum Subscription : uint { SUBSCRIBE_NONE = 0, SUBSCRIBE_USER_MSG = 1 << 0, SUBSCRIBE_VOICE = 1 << 2 }
 
     public enum TextMsgType { MSGTYPE_USER = 1, MSGTYPE_CHANNEL = 2, MSGTYPE_BROADCAST = 3 }
 
@@ -62,8 +62,6 @@ namespace BearWare
 
     [Flags]
     public enum BanType : uint { BANTYPE_NONE = 0, BANTYPE_CHANNEL = 1 << 0, BANTYPE_IPADDR = 1 << 1, BANTYPE_USERNAME = 1 << 2 }
-
-    public enum SoundSystem { SOUNDSYSTEM_NONE = 0, SOUNDSYSTEM_WASAPI = 1 }
 
     [Flags]
     public enum ServerLogEvent : uint
@@ -196,9 +194,8 @@ namespace BearWare
 
     public struct SoundDevice
     {
-        public int nDeviceID, nMaxInputChannels, nMaxOutputChannels, nDefaultSampleRate;
+        public int nDeviceID, nMaxInputChannels, nMaxOutputChannels;
         public string szDeviceID, szDeviceName;
-        public SoundSystem nSoundSystem;
     }
 
     public struct AudioFormat { public AudioFileFormat nAudioFmt; public int nSampleRate, nChannels; }

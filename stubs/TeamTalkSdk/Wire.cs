@@ -8,7 +8,7 @@
 // Id 0 and get no answer (ping is answered even before login; other Id 0 packets are then
 // dropped); "upchunk" and "abort" carry the upload's command id.
 //   login [nick, username, password, client]   join [Channel: id > 0 with szPassword, 0 to make a temporary one]
-//   leave []  nick [string]  text [TextMessage]  subscribe [userId, Subscription, bool on]
+//   nick [string]  text [TextMessage]  subscribe [userId, Subscription, bool on]
 //   op [userId, channelId, opPassword or null, bool on]  kick [userId, channelId or 0]
 //   ban [userId, channelId or 0]  banex [userId, BannedUser]  unban [BannedUser]  listbans [channelId or 0]
 //   move [userId, channelId]  makechannel [Channel]  updatechannel [Channel]  removechannel [id]

@@ -129,7 +129,7 @@ namespace StandIn
                     lock (Gate)
                         Handle(c, p);
             }
-            catch (Exception) { }
+            catch { }
             lock (Gate)
             {
                 Drop(c);
@@ -157,11 +157,6 @@ namespace StandIn
                 {
                     case "login": Login(c, p); return;
                     case "join": Join(c, p.Arg<Channel>(0)); break;
-                    case "leave":
-                        if (c.ChannelId == 0)
-                            throw new Refusal(2011, "You are not in a channel");
-                        LeaveChannel(c, true);
-                        break;
                     case "nick":
                         c.Nick = p.Arg<string>(0) ?? "";
                         foreach (var o in Online())
@@ -529,7 +524,7 @@ namespace StandIn
             {
                 Event(t, ClientEvent.CLIENTEVENT_CMD_MYSELF_KICKED, 0, Info(c, t));
                 Drop(t);
-                try { t.Tcp.Client.Shutdown(SocketShutdown.Send); } catch (Exception) { }
+                try { t.Tcp.Client.Shutdown(SocketShutdown.Send); } catch { }
                 return;
             }
             Chan(chId);

@@ -179,7 +179,7 @@ namespace StandIn
         static void Send(Client c, string cmd, int id, params object[] args)
         {
             try { Wire.Send(c.Net, new Packet(cmd, id, args)); }
-            catch (Exception) { }
+            catch { }
         }
 
         static void Event(Client c, ClientEvent e, int source, object data)
