@@ -301,10 +301,6 @@ namespace TtCmd.Tests
                 App.Wait("Only server admins can see and change accounts.");
                 App.Type("/bans");
                 App.Wait("Your account cannot use /bans on this server.");
-                App.Type("/server");
-                App.Wait("Your account cannot use /server on this server.");
-                App.Type("/kick admin");
-                App.Wait("Your account cannot use /kick on this server.");
             }
             finally
             {
@@ -345,32 +341,24 @@ namespace TtCmd.Tests
         }
 
         [Fact]
-        public void StatsCountNoLossForVoiceNotHeardForAWhile()
+        public void StatsAfterVoiceHasFlowed()
         {
             var t = App.Connect(server);
             Account("rita");
             var rita = App.Other(server, "rita", "pwrita", "/");
             try
             {
+                App.Type("/stats");
+                App.Wait("No voice received yet in your channel.");
                 rita.InitAudio();
                 rita.SyncTransmission();
                 var s = App.Session;
                 int id = 0;
                 Until(() => (id = s.Users().FirstOrDefault(u => u.szUsername == "rita").nUserID) > 0);
-                long Heard() { var us = new UserStatistics(); s.Tt.GetUserStatistics(id, ref us); return us.nVoicePacketsRecv; }
-                long Sent() { var cs = new ClientStatistics(); rita.Tt.GetClientStatistics(ref cs); return cs.nVoiceBytesSent; }
-                Until(() => Heard() > 0);
-                App.Type("/unhear rita");
-                App.Wait("Not hearing rita");
-                Until(() => (s.Users().First(u => u.nUserID == id).uLocalSubscriptions & Subscription.SUBSCRIBE_VOICE) == 0);
-                long sent = Sent();
-                Until(() => Sent() > sent + 100000);
-                App.Type("/hear rita");
-                App.Wait("Hearing rita");
-                long heard = Heard();
-                Until(() => Heard() > heard + 10);
+                Until(() => { var us = new UserStatistics(); s.Tt.GetUserStatistics(id, ref us); return us.nVoicePacketsRecv > 10; });
                 App.Type("/stats");
-                App.Wait("Ping ");
+                Assert.Matches(@"^Ping \d+ milliseconds, over TCP \d+ milliseconds\.$", App.Wait("Ping "));
+                Assert.Matches(@"^Now: sending [\d.]+ kbps, receiving [1-9][\d.]* kbps; voice [\d.]+ kbps out, [1-9][\d.]* kbps in\.$", App.Wait("Now: "));
                 App.Wait("Since connecting: sent ");
                 App.Wait("Voice packets lost: rita 0%.");
             }

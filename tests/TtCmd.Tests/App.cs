@@ -69,6 +69,16 @@ namespace TtCmd.Tests
             return c;
         }
 
+        /// <summary>Starts the program as Main does, on settings in a new folder, and waits for the Main Menu.</summary>
+        public static Thread Start()
+        {
+            string dir = Path.Combine(Root, Guid.NewGuid().ToString("N"));
+            Set("settingsDir", dir);
+            var t = Run(() => Call("Run", new object[] { new string[0] }));
+            Assert.Equal("Main Menu", Prompt());
+            return t;
+        }
+
         /// <summary>Runs program code off the UI thread, as Main runs Run.</summary>
         public static Thread Run(Action body)
         {

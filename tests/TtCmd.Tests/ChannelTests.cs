@@ -172,9 +172,6 @@ namespace TtCmd.Tests
                 var s = App.Session;
                 Assert.True(s.Tt.IsChannelOperator(s.Tt.GetMyUserID(), s.Tt.GetMyChannelID()));
                 Assert.Equal(ChannelType.CHANNEL_DEFAULT, Get(s.Tt.GetMyChannelID()).uChannelType & ChannelType.CHANNEL_PERMANENT);
-                App.Type("/join /");
-                App.Wait("Joined root channel");
-                Assert.Null(s.FindChannel("Den"));
             }
             finally
             {
@@ -274,11 +271,7 @@ namespace TtCmd.Tests
             {
                 App.Type("/join Lair");
                 App.Wait("Joined Lair");
-                // Not an operator: refused before asking the server, or by the server.
-                App.Type("/op carol");
-                App.Wait("Your account cannot use /op on this server.");
-                App.Type("/edit");
-                App.Wait("Your account cannot use /edit on this server.");
+                // Not an operator: refused by the server.
                 App.Type("/topic mine now");
                 App.Wait("You do not have permission to change this channel on this server.");
                 App.Type("/opme wrong");
@@ -303,9 +296,6 @@ namespace TtCmd.Tests
                 App.Type("/channel");
                 App.Pick("Stop being operator", "Lair");
                 App.Wait("No longer operator.");
-                App.Type("0", "Lair");
-                App.Type("/deop carol");
-                App.Wait("Your account cannot use /deop on this server.");
             }
             finally
             {

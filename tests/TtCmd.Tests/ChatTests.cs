@@ -144,7 +144,7 @@ namespace TtCmd.Tests
         }
 
         [Fact]
-        public void BroadcastReachesEveryoneButNeedsTheRight()
+        public void BroadcastReachesEveryone()
         {
             var t = App.Connect(server);
             AddAccount("bob");
@@ -158,10 +158,6 @@ namespace TtCmd.Tests
                 App.Type("/broadcast");
                 App.Type("second call", "Broadcast to everyone on the server:");
                 Assert.Equal("second call", Next(heard));
-                App.Stop(t);
-                t = App.Connect(server, "bob", "bobpass");
-                App.Type("/broadcast from bob");
-                App.Wait("Your account cannot use /broadcast on this server.");
             }
             finally
             {

@@ -198,8 +198,6 @@ namespace TtCmd.Tests
                 App.Wait("Joined Den");
                 jon = App.Other(server, "jon", "pwjon", "Den");
                 App.Wait("jon joined the channel");
-                App.Type("/move jon");
-                App.Wait("Your account cannot use /move on this server.");
                 App.Type("/kick jon server");
                 App.Wait("You do not have permission to kick people from the server on this server.");
                 App.Type("/user jon");

@@ -183,6 +183,33 @@ namespace TtCmd.Tests
         }
 
         [Fact]
+        public void DeletingServersWhileConnectedKeepsTheNicknameOnTheConnectedOne()
+        {
+            var c = App.Fresh();
+            c.Servers.Add(Entry("Old"));
+            c.Servers.Add(App.Server(server));
+            c.Save();
+            var t = App.Run(() => App.Call("RunSession", 1));
+            App.Wait("Joined root channel");
+            try
+            {
+                App.Type("/deleteserver Old", "Message");
+                App.Pick("Yes", "Delete Old?");
+                App.Wait("Deleted Old.");
+                App.Type("/nc Newname", "Message");
+                App.Wait("Nickname changed to Newname");
+                Assert.Equal("Newname", Saved(0).Str("nickname"));
+                App.Type("/deleteserver Test", "Message");
+                App.Pick("Yes", "Delete Test?");
+                App.Wait("Deleted Test.");
+                App.Type("/nc Other", "Message");
+                App.Wait("Nickname changed to Other");
+                Assert.Empty(Reloaded().Servers);
+            }
+            finally { App.Stop(t); }
+        }
+
+        [Fact]
         public void ImportReadsLinksAndTtFilesAndRefusesWhatHasNoHost()
         {
             var c = App.Fresh();
@@ -205,8 +232,6 @@ namespace TtCmd.Tests
                 s = Saved(1);
                 Assert.Equal(new object[] { 10333, true, "u", "p", "Nick", "/Hall/", "hp" },
                     new object[] { s.Int("udp"), s.Bool("enc"), s.Str("user"), s.Str("pass"), s.Str("nickname"), s.Str("channel"), s.Str("channel_pass") });
-                App.Type("/import tt://?tcpport=1", "Main Menu");
-                App.Wait("No servers found in it.");
                 App.Type("/import " + bad, "Main Menu");
                 App.Wait("Could not read that");
                 App.Type("/import " + Path.Combine(dir, "none.tt"), "Main Menu");

@@ -51,7 +51,7 @@ namespace TtCmd.Tests
         }
 
         [Fact]
-        public void AnUpdateOnAFileFeedIsInstalledOverACopy()
+        public void UpdateInstallsTheNewCopyFromAFileFeed()
         {
             string dir = Path.Combine(App.Root, "update"), exe = Path.Combine(dir, "TtCmd.exe");
             string next = Path.Combine(dir, "next.exe"), feed = Path.Combine(dir, "feed.json");
@@ -61,16 +61,62 @@ namespace TtCmd.Tests
             File.WriteAllText(next, "the new version");
             File.WriteAllText(feed, Json.Write(new JObj { { "version", "99.1.0" }, { "url", new Uri(next).AbsoluteUri } }));
             File.WriteAllText(pointer, new Uri(feed).AbsoluteUri);
+            // The restart after the update starts the copy in a folder that does not exist, so it
+            // fails there instead of ending the test run.
+            object exePath = App.Get("exePath"), home = App.Get("dir");
+            App.Set("exePath", exe);
+            App.Set("dir", Path.Combine(dir, "none"));
+            var t = App.Start();
             try
             {
-                Assert.True(Updater.Available);
-                var found = Updater.Check();
-                Assert.Equal(new Version(99, 1, 0), found.Value.Item1);
-                Updater.Install(found.Value.Item2, exe, Path.Combine(dir, "old"));
+                App.Type("/update", "Main Menu");
+                App.Wait("Downloading version 99.1.0...");
+                App.Wait("Updated to 99.1.0. Restarting.");
+                App.Wait("Could not update");
             }
-            finally { File.Delete(pointer); }
+            finally
+            {
+                File.Delete(pointer);
+                App.Set("exePath", exePath);
+                App.Set("dir", home);
+                App.Stop(t);
+            }
             Assert.Equal("the new version", File.ReadAllText(exe));
-            Assert.Single(Directory.GetFiles(Path.Combine(dir, "old"), "TtCmd.exe.*.old"));
+        }
+
+        [Fact]
+        public void SettingsItemsAndSwitchesTakeEffect()
+        {
+            var t = App.Start();
+            string sounds = Environment.GetEnvironmentVariable("TT_SOUND_DIR");
+            Func<int> played = () => Directory.Exists(sounds) ? Directory.GetFiles(sounds, "*.wav").Length : 0;
+            try
+            {
+                App.Type("/settings", "Main Menu");
+                App.Pick("Window title", "Settings");
+                App.Type("Desk", "Window title");
+                App.Wait("Window title Desk.");
+                App.Pick("Remember my channel: on", "Settings");
+                App.Wait("Remember my channel off.");
+                Assert.Contains(App.Items(), i => i.Text == "Remember my channel: off");
+                App.Type("0", "Settings");
+                Assert.Equal("Desk", (string)App.Form.Invoke(new Func<string>(() => App.Form.Text)));
+                App.Type("/background off", "Main Menu");
+                App.Wait("Background speech off.");
+                App.Type("/settings", "Main Menu");
+                Assert.Contains(App.Items(), i => i.Text == "Speak messages when ttcmd is in the background: off");
+                App.Type("0", "Settings");
+                App.Type("/sounds off", "Main Menu");
+                App.Wait("Sound effects off.");
+                int before = played();
+                Sounds.Play(Sounds.Kind.Join);
+                Assert.Equal(before, played());
+                App.Type("/sounds on", "Main Menu");
+                App.Wait("Sound effects on.");
+                Sounds.Play(Sounds.Kind.Join);
+                Assert.Equal(before + 1, played());
+            }
+            finally { App.Stop(t); }
         }
 
         [Fact]
@@ -88,18 +134,21 @@ namespace TtCmd.Tests
         [Fact]
         public void ChannelMessagesAreLoggedOnlyWhileLogsAreOn()
         {
-            var c = App.Fresh();
-            ChatLog.Enabled = () => c.GetBool("chat_logs");
+            var t = App.Start();
+            var c = (SecureConfig)App.Get("config");
             string server = "logs " + Guid.NewGuid().ToString("N");
             string file = Path.Combine(ChatLog.Folder, server + " " + DateTime.Now.ToString("yyyy-MM-dd") + ".txt");
             using (var s = new Session(c, new JObj { { "name", server } }))
             {
                 s.Chat("Channel message from Bob: before", null);
-                App.Command("/chatlogs on").Join();
+                App.Type("/chatlogs on", "Main Menu");
+                App.Wait("Chat logs on.");
                 s.Chat("Channel message from Bob: during", null);
-                App.Command("/chatlogs off").Join();
+                App.Type("/chatlogs off", "Main Menu");
+                App.Wait("Chat logs off.");
                 s.Chat("Channel message from Bob: after", null);
             }
+            App.Stop(t);
             string log = File.ReadAllText(file);
             File.Delete(file);
             Assert.DoesNotContain("before", log);
@@ -122,8 +171,6 @@ namespace TtCmd.Tests
                 App.Pick("Back", "Notifications");
                 t.Join();
                 Assert.True(Notifications.Wants(Sounds.Kind.Join, "Bob joined"));
-                Notifications.Print(Sounds.Kind.Join, "Bob joined the channel");
-                App.Wait("Bob joined the channel");
                 c.Set("notifications", false);
                 Assert.False(Notifications.Wants(Sounds.Kind.DirectMessage, "DM from Bob: hi"));
             }

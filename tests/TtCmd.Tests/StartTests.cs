@@ -10,10 +10,8 @@ namespace TtCmd.Tests
         [Fact]
         public void FirstStartWritesTheSettingsAndOpensTheMainMenu()
         {
-            string dir = Path.Combine(App.Root, "start");
-            App.Set("settingsDir", dir);
-            var t = App.Run(() => App.Call("Run", new object[] { new string[0] }));
-            Assert.Equal("Main Menu", App.Prompt());
+            var t = App.Start();
+            string dir = (string)App.Get("settingsDir");
             Assert.True(File.Exists(Path.Combine(dir, "tt_salt.bin")));
             Assert.True(File.Exists(Path.Combine(dir, "tt_secure.enc")));
             App.Stop(t);
