@@ -209,13 +209,19 @@ namespace TtCmd.Tests
             l.Start();
             Port = ((IPEndPoint)l.LocalEndpoint).Port;
             l.Stop();
+            process = Start(Port, Path.Combine(App.Root, "server-" + Port));
+        }
+
+        /// <summary>The server stand-in on the port, with its state in the folder and the admin account.</summary>
+        public static Process Start(int port, string state)
+        {
             string dir = Path.GetDirectoryName(new Uri(typeof(ServerFixture).Assembly.CodeBase).LocalPath);
             string exe = Path.GetFullPath(Path.Combine(dir, "../../../../../stubs/TeamTalkServer/bin/Debug/net48/TeamTalkServer.exe"));
-            string state = Path.Combine(App.Root, "server-" + Port);
-            process = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" {Port} \"{state}\" admin adminpass")
+            var p = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" {port} \"{state}\" admin adminpass")
             { UseShellExecute = false, RedirectStandardOutput = true });
-            string said = process.StandardOutput.ReadLine();
+            string said = p.StandardOutput.ReadLine();
             Assert.True(said != null && said.StartsWith("Listening"), exe + ": " + said);
+            return p;
         }
 
         public void Dispose()

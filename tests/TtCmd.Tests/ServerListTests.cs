@@ -46,17 +46,6 @@ namespace TtCmd.Tests
             return s.Tt.GetChannelIDFromPath("/" + name + "/");
         }
 
-        // The server stand-in on a port of our own, so it can be stopped and started again.
-        static Process StartServer(int port, string state)
-        {
-            string dir = Path.GetDirectoryName(new Uri(typeof(ServerFixture).Assembly.CodeBase).LocalPath);
-            string exe = Path.GetFullPath(Path.Combine(dir, "../../../../../stubs/TeamTalkServer/bin/Debug/net48/TeamTalkServer.exe"));
-            var p = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" {port} \"{state}\" admin adminpass")
-            { UseShellExecute = false, RedirectStandardOutput = true });
-            Assert.StartsWith("Listening", p.StandardOutput.ReadLine());
-            return p;
-        }
-
         static void Kill(Process p) { try { p.Kill(); p.WaitForExit(); } catch (Exception) { } }
 
         // A key pressed on the input line or the menu, as the window gets it.
@@ -303,7 +292,7 @@ namespace TtCmd.Tests
             int port = ((IPEndPoint)l.LocalEndpoint).Port;
             l.Stop();
             string state = Path.Combine(App.Root, "drop-" + port);
-            var p = StartServer(port, state);
+            var p = ServerFixture.Start(port, state);
             var c = App.Fresh();
             c.Servers.Add(Entry("Drop", port));
             c.Save();
@@ -322,7 +311,7 @@ namespace TtCmd.Tests
                 Kill(p);
                 App.Wait("Connection to Drop lost. Reconnecting.");
                 App.Wait("Could not connect to Drop.");
-                p = StartServer(port, state);
+                p = ServerFixture.Start(port, state);
                 App.Wait("Joined Hall");
                 App.Type("/autoreconnect off", "Message");
                 App.Wait("Auto-reconnect off.");
@@ -334,7 +323,7 @@ namespace TtCmd.Tests
                 c.Set("auto_reconnect", true);
                 t = App.Run(() => App.Call("RunSession", 0));
                 App.Wait("Trying again in 1 seconds. Press Escape to stop.");
-                p = StartServer(port, state);
+                p = ServerFixture.Start(port, state);
                 App.Wait("Joined Hall");
             }
             finally
