@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using BearWare;
 using Xunit;
 
@@ -29,17 +28,8 @@ namespace TtCmd.Tests
             {
                 if (!s.Open())
                     return false;
-                Until(() => s.Tt.GetMyChannelID() > 0);
+                App.Until(() => s.Tt.GetMyChannelID() > 0);
                 return channel == "" || s.Join(s.FindChannel(channel).Value, "");
-            }
-        }
-
-        static void Until(Func<bool> seen)
-        {
-            for (int i = 0; !seen(); i++)
-            {
-                Assert.True(i < 300, "The server's answer did not arrive.");
-                Thread.Sleep(20);
             }
         }
 
@@ -49,7 +39,7 @@ namespace TtCmd.Tests
             var s = App.Session;
             var ch = new Channel { nParentID = s.Tt.GetRootChannelID(), szName = name, nMaxUsers = 100, nDiskQuota = quota, uChannelType = ChannelType.CHANNEL_PERMANENT };
             Assert.True(s.Run(() => s.Tt.DoMakeChannel(ch)));
-            Until(() => s.FindChannel(name) != null);
+            App.Until(() => s.FindChannel(name) != null);
             return s.FindChannel(name).Value;
         }
 
@@ -111,7 +101,7 @@ namespace TtCmd.Tests
                 App.Pick("huge.bin", "Files in root channel");
                 App.Wait("Downloading huge.bin.");
                 var running = (System.Collections.IDictionary)App.Get("transfers");
-                Until(() => { lock (running) return running.Count > 0; });
+                App.Until(() => { lock (running) return running.Count > 0; });
                 App.Type("/cancel", "Files in root channel");
                 App.Wait("Cancelled download of huge.bin.");
                 Assert.Empty(Directory.GetFiles((string)App.Call("DownloadsFolder"), "huge*.bin"));
@@ -138,7 +128,7 @@ namespace TtCmd.Tests
             var lee = App.Other(server, "lee", "pwlee", "/");
             try
             {
-                Until(() => lee.Tt.GetMyChannelID() > 0);
+                App.Until(() => lee.Tt.GetMyChannelID() > 0);
                 Assert.True(lee.Run(() => lee.Tt.DoSendFile(lee.Tt.GetMyChannelID(), Temp("lee.txt", 10))));
                 App.Wait("lee added the file lee.txt");
                 App.Type("/deletefile lee.txt");
@@ -277,7 +267,7 @@ namespace TtCmd.Tests
                 using (var s = new Session(c, App.Server(server, "peter", "pwpete", "Stage")))
                 {
                     Assert.True(s.Open());
-                    Until(() => s.Tt.IsChannelOperator(s.Tt.GetMyUserID(), stage));
+                    App.Until(() => s.Tt.IsChannelOperator(s.Tt.GetMyUserID(), stage));
                 }
             }
             finally
@@ -354,8 +344,8 @@ namespace TtCmd.Tests
                 rita.SyncTransmission();
                 var s = App.Session;
                 int id = 0;
-                Until(() => (id = s.Users().FirstOrDefault(u => u.szUsername == "rita").nUserID) > 0);
-                Until(() => { var us = new UserStatistics(); s.Tt.GetUserStatistics(id, ref us); return us.nVoicePacketsRecv > 10; });
+                App.Until(() => (id = s.Users().FirstOrDefault(u => u.szUsername == "rita").nUserID) > 0);
+                App.Until(() => { var us = new UserStatistics(); s.Tt.GetUserStatistics(id, ref us); return us.nVoicePacketsRecv > 10; });
                 App.Type("/stats");
                 Assert.Matches(@"^Ping \d+ milliseconds, over TCP \d+ milliseconds\.$", App.Wait("Ping "));
                 Assert.Matches(@"^Now: sending [\d.]+ kbps, receiving [1-9][\d.]* kbps; voice [\d.]+ kbps out, [1-9][\d.]* kbps in\.$", App.Wait("Now: "));

@@ -159,6 +159,16 @@ namespace TtCmd.Tests
                 }
         }
 
+        /// <summary>Waits until a session sees what the server sent.</summary>
+        public static void Until(Func<bool> seen)
+        {
+            for (int i = 0; !seen(); i++)
+            {
+                Assert.True(i < 300, "The server's answer did not arrive.");
+                Thread.Sleep(20);
+            }
+        }
+
         public static void Clear() { lock (gate) lines.Clear(); }
 
         /// <summary>A saved server entry for the server stand-in, as Add Server writes it.</summary>

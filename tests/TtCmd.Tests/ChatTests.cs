@@ -183,7 +183,8 @@ namespace TtCmd.Tests
                 int root = carol.Tt.GetRootChannelID();
                 carol.Tt.DoSendFile(root, file);
                 App.Wait("carol added the file notes.txt");
-                Assert.True(carol.Tt.GetChannelFiles(root, out var files));
+                RemoteFile[] files = null;
+                App.Until(() => carol.Tt.GetChannelFiles(root, out files) && files.Length > 0);
                 carol.Run(() => carol.Tt.DoDeleteFile(root, files[0].nFileID));
                 App.Wait("File notes.txt removed");
                 carol.Dispose();

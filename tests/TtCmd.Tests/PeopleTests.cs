@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Threading;
 using BearWare;
 using Xunit;
 
@@ -21,16 +20,6 @@ namespace TtCmd.Tests
             if (channel == "/")
                 App.Wait(name + " joined the channel");
             return p;
-        }
-
-        // Waits until the program's session sees what the server sent.
-        static void Until(Func<bool> seen)
-        {
-            for (int i = 0; !seen(); i++)
-            {
-                Assert.True(i < 300, "The server's answer did not arrive.");
-                Thread.Sleep(20);
-            }
         }
 
         static User Seen(Session s, string nick) { return s.Users().First(u => Session.Nick(u) == nick); }
@@ -83,12 +72,12 @@ namespace TtCmd.Tests
                 App.Wait("dan, username dan, in root channel, address 127.0.0.1, client ttcmd");
                 App.Type("/unhear dan");
                 App.Wait("Not hearing dan");
-                Until(() => (Seen(s, "dan").uLocalSubscriptions & Subscription.SUBSCRIBE_VOICE) == 0);
+                App.Until(() => (Seen(s, "dan").uLocalSubscriptions & Subscription.SUBSCRIBE_VOICE) == 0);
                 App.Type("/unsubscribe v dan");
                 App.Wait("Already not hearing dan.");
                 App.Type("/hear dan");
                 App.Wait("Hearing dan");
-                Until(() => (Seen(s, "dan").uLocalSubscriptions & Subscription.SUBSCRIBE_VOICE) != 0);
+                App.Until(() => (Seen(s, "dan").uLocalSubscriptions & Subscription.SUBSCRIBE_VOICE) != 0);
                 App.Type("/subscribe dan");
                 App.Wait("Usage: /subscribe v name");
             }
@@ -108,7 +97,7 @@ namespace TtCmd.Tests
             {
                 App.Type("/nc The Boss");
                 App.Wait("Nickname changed to The Boss");
-                Until(() => erin.Users().Any(u => u.szNickname == "The Boss"));
+                App.Until(() => erin.Users().Any(u => u.szNickname == "The Boss"));
                 App.Type("/nickname");
                 App.Wait("Your nickname is The Boss.");
                 var saved = (SecureConfig)App.Get("config");
@@ -135,7 +124,7 @@ namespace TtCmd.Tests
                 App.Wait("Moved fay to Hall.");
                 App.Type("/kick fay");
                 App.Wait("Kicked fay from the channel.");
-                Until(() => fay.Tt.GetMyChannelID() == 0);
+                App.Until(() => fay.Tt.GetMyChannelID() == 0);
                 App.Type("/move fay Hall");
                 App.Wait("Moved fay to Hall.");
                 App.Type("/ban fay");
@@ -164,7 +153,7 @@ namespace TtCmd.Tests
                 App.Type("yes", "Ban hal from the server?");
                 App.Wait("Banned hal from the server.");
                 App.Wait("They left.");
-                Until(() => hal.Tt.GetMyUserID() == 0);
+                App.Until(() => hal.Tt.GetMyUserID() == 0);
                 var c = new SecureConfig(System.IO.Path.Combine(App.Root, Guid.NewGuid().ToString("N")), "x");
                 c.Save();
                 using (var again = new Session(c, App.Server(server, "hal", "pwhal")))
@@ -208,7 +197,7 @@ namespace TtCmd.Tests
                 Assert.DoesNotContain("Move to another channel", items);
                 App.Pick("Kick from channel", "jon");
                 App.Wait("Kicked jon from the channel.");
-                Until(() => jon.Tt.GetMyChannelID() == 0);
+                App.Until(() => jon.Tt.GetMyChannelID() == 0);
             }
             finally
             {
