@@ -58,9 +58,10 @@ namespace TtCmd
 
         public double Num(string key, double fallback = 0)
         {
-            // The parser yields numbers only as long or double, so both are accepted. A numeric
-            // string gives the fallback here, unlike Int, which parses strings.
-            return this[key] is long l ? l : this[key] is double d ? d : fallback;
+            // The parser yields numbers as long or double, and code may store an int, so all three
+            // are accepted. A numeric string gives the fallback here, unlike Int, which parses
+            // strings.
+            return this[key] is long l ? l : this[key] is int i ? i : this[key] is double d ? d : fallback;
         }
 
         public string Str(string key, string fallback = "")
@@ -77,6 +78,7 @@ namespace TtCmd
         {
             switch (v)
             {
+                case int i: return i;
                 case long l: return (int)l;
                 // Casting a double truncates toward zero, so 2.9 gives 2 and -2.9 gives -2.
                 case double d: return (int)d;
@@ -257,7 +259,8 @@ namespace TtCmd
                 var c = s[p++];
                 if (c == '"') break;
                 if (c != '\\') { sb.Append(c); continue; }
-                switch (s[p++])
+                // An escape cut off by the end of the text is a bad escape too.
+                switch (p < s.Length ? s[p++] : '\0')
                 {
                     case '"': sb.Append('"'); break;
                     case '\\': sb.Append('\\'); break;
@@ -269,7 +272,7 @@ namespace TtCmd
                     case 't': sb.Append('\t'); break;
                     // Exactly four hex digits form one UTF-16 code unit. A surrogate pair arrives
                     // as two escapes and is rebuilt by appending both.
-                    case 'u': sb.Append((char)int.Parse(s.Substring(p, 4), NumberStyles.HexNumber, CultureInfo.InvariantCulture)); p += 4; break;
+                    case 'u' when p + 4 <= s.Length: sb.Append((char)int.Parse(s.Substring(p, 4), NumberStyles.HexNumber, CultureInfo.InvariantCulture)); p += 4; break;
                     default: throw new FormatException("Bad escape in JSON");
                 }
             }

@@ -16,9 +16,10 @@ namespace TtCmd
             // transmitUsers holds up to 128 (user ID, flags) pairs laid out flat, ID at even index
             // and value at the following odd index; a zero ID marks an unused slot and is skipped.
             for (var i = 0; i < 128; i += 1) if (ch.transmitUsers[i * 2] != 0) pairs[ch.transmitUsers[i * 2]] = ch.transmitUsers[i * 2 + 1];
-            // Ticking Everyone clears every listed pair, so the rebuilt array is all zeros; its
-            // getter always reads false so the box shows unticked each time the form opens.
-            var items = new List<TtCmd.Program.Field> { Bool("all", "Everyone", () => false, v => { if (v == true) pairs.Clear(); }) };
+            // Ticking Everyone replaces every listed pair with the free-for-all ID, so all in the
+            // channel may talk; unticking it takes that ID out again.
+            const int all = TeamTalkBase.TT_TRANSMITUSERS_FREEFORALL;
+            var items = new List<TtCmd.Program.Field> { Bool("all", "Everyone", () => pairs.ContainsKey(all), v => { if (v == true) { pairs.Clear(); pairs[all] = (int)Rights.Text; } else pairs.Remove(all); }) };
             foreach (var u in UsersIn(s, ch.nChannelID).OrderBy<BearWare.User, string>(Session.Nick, System.StringComparer.OrdinalIgnoreCase))
             {
                 var id = u.nUserID;

@@ -572,7 +572,7 @@ namespace TtCmd
             // Audio can take a second or two, so it starts while the connection is being made
             var audio = Task.Run(() =>
             {
-                lock (audioLock) { s.InitAudio(); s.SetOutputVolume(config.GetInt("output_volume"), masterMuted); }
+                lock (audioLock) { if (session != s) return; s.InitAudio(); s.SetOutputVolume(config.GetInt("output_volume"), masterMuted); }
             });
 
             try
@@ -599,7 +599,8 @@ namespace TtCmd
             finally
             {
                 // This takes audioLock so it cannot overlap the audio start task, which may still
-                // be running if Open gave up and returned early.
+                // be running if Open gave up and returned early; it then finds the session gone
+                // and starts nothing.
                 lock (audioLock) { s.Dispose(); session = null; }
                 sessionServer = -1;
                 ClearTransfers();

@@ -255,15 +255,20 @@ namespace TtCmd
                             case "/whois":
                                 {
                                     if (parts.Length < 2) { Out.Print("Usage: " + cmd + " name"); break; }
+                                    // Hear and unhear hand the name on whole, so the subscribe
+                                    // command asks which user only once.
+                                    if (cmd == "/hear" || cmd == "/unhear")
+                                    {
+                                        HandleCommand((cmd == "/hear" ? "/subscribe" : "/unsubscribe") + " v " + string.Join(" ", parts.Skip(1)));
+                                        break;
+                                    }
                                     User? found = ResolveUser(s, string.Join(" ", parts.Skip(1)));
                                     if (!found.HasValue) break;
                                     User u = found.Value;
                                     if (cmd == "/user")
                                         MenuPerson(s, u.nUserID);
-                                    else if (cmd == "/whois")
-                                        PersonDetails(s, u);
                                     else
-                                        HandleCommand((cmd == "/hear" ? "/subscribe" : "/unsubscribe") + " v " + string.Join(" ", parts.Skip(1)));
+                                        PersonDetails(s, u);
                                     break;
                                 }
                             default:
@@ -700,7 +705,7 @@ namespace TtCmd
             if (portText == null) return;
             int port = 10333;
             // A blank port keeps 10333; anything else must be a number, or nothing is saved.
-            if (portText != "" && !int.TryParse(portText, out port)) { Out.Print("That is not a port number."); return; }
+            if (portText != "" && (!int.TryParse(portText, out port) || port < 1 || port > 65535)) { Out.Print("That is not a port number."); return; }
             string user = Ask("Username:", false);
             if (user == null) return;
             string pass = Ask("Password:", true);

@@ -50,7 +50,7 @@ internal static partial class Program
                         continue;
                     }
                     // One number sets both the TCP and the UDP port.
-                    if (!int.TryParse(v, out int port)) { Out.Print("That is not a port number."); continue; }
+                    if (!int.TryParse(v, out int port) || port < 1 || port > 65535) { Out.Print("That is not a port number."); continue; }
                     sv["tcp"] = (long)port;
                     sv["udp"] = (long)port;
                     break;

@@ -840,7 +840,6 @@ namespace TtCmd
                     break;
                 case ClientEvent.CLIENTEVENT_CMD_MYSELF_LOGGEDIN:
                     loginOk = true;
-                    loginDone.Set();
                     break;
                 case ClientEvent.CLIENTEVENT_CMD_MYSELF_KICKED:
                     string who = "";
@@ -941,10 +940,14 @@ namespace TtCmd
                     break;
                 case ClientEvent.CLIENTEVENT_CMD_SUCCESS:
                     // Announcements stay off until the login command succeeds. Users and files the
-                    // server reports while syncing are therefore not announced.
+                    // server reports while syncing are therefore not announced, and Login waits
+                    // for this, so the channel tree that follows the logged-in event is in.
                     lock (waits)
                         if (msg.nSource == loginCmd)
+                        {
                             synced = true;
+                            loginDone.Set();
+                        }
                     Finished(msg.nSource, true);
                     break;
                 case ClientEvent.CLIENTEVENT_CMD_USERACCOUNT:

@@ -17,6 +17,8 @@ namespace BearWare
     public class TeamTalkBase : IDisposable
     {
         public const int TT_STRLEN = 512;
+        // In a classroom channel's transmit list, this ID stands for everyone in the channel.
+        public const int TT_TRANSMITUSERS_FREEFORALL = 0xFFF;
         private const int LocalStream = 4098;
 
         // There is no native instance; the program reads this field by reflection.

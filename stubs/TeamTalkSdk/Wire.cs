@@ -24,8 +24,8 @@
 //   channelgone [id], user [User, with uLocalSubscriptions as seen by the receiver],
 //   account [UserAccount: my own], props [ServerProperties], ops [channelId, int[] userIds],
 //   voice [fromUserId, streamId, int seq, short[]], pong [ticks], chunk (Id: the download) [byte[], bool last].
-// At login the server sends props, account, every channel, user and ops, the USER_LOGGEDIN,
-// USER_JOINED and FILE_NEW events of what exists, then MYSELF_LOGGEDIN, then the "ok".
+// At login the server sends props, account, MYSELF_LOGGEDIN, then every channel, user and ops,
+// the USER_LOGGEDIN, USER_JOINED and FILE_NEW events of what exists, then the "ok".
 using System;
 using System.IO;
 using System.Runtime.Serialization.Formatters.Binary;

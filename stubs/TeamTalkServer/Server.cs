@@ -272,6 +272,7 @@ namespace StandIn
             c.LoggedIn = true;
             Send(c, "props", 0, st.Props);
             Send(c, "account", 0, acc);
+            Event(c, ClientEvent.CLIENTEVENT_CMD_MYSELF_LOGGEDIN, c.Id, Info(c, c));
             foreach (var ch in chans.Values.OrderBy(x => x.nChannelID))
                 Send(c, "channel", 0, View(ch, c));
             var all = Online();
@@ -285,7 +286,6 @@ namespace StandIn
                 Event(c, ClientEvent.CLIENTEVENT_CMD_USER_JOINED, o.ChannelId, Info(o, c));
             foreach (var f in st.Files)
                 Event(c, ClientEvent.CLIENTEVENT_CMD_FILE_NEW, f.nChannelID, f);
-            Event(c, ClientEvent.CLIENTEVENT_CMD_MYSELF_LOGGEDIN, c.Id, Info(c, c));
             Send(c, "ok", p.Id);
             foreach (var o in all.Where(x => x != c))
                 Event(o, ClientEvent.CLIENTEVENT_CMD_USER_LOGGEDIN, c.Id, Info(c, o));
@@ -505,14 +505,15 @@ namespace StandIn
                 }
         }
 
-        /// <summary>In a classroom channel with a transmit list, only those listed for the kind.</summary>
+        /// <summary>In a classroom channel, only those listed for the kind, or all when the
+        /// free-for-all ID is listed for it; an empty list lets nobody but admins.</summary>
         static bool MayTransmit(Client c, Channel ch, StreamType kind)
         {
             var list = ch.transmitUsers;
-            if (IsAdmin(c) || (ch.uChannelType & ChannelType.CHANNEL_CLASSROOM) == 0 || list == null || list.Length < 2 || list[0] == 0)
+            if (IsAdmin(c) || (ch.uChannelType & ChannelType.CHANNEL_CLASSROOM) == 0 || list == null)
                 return true;
             for (int i = 0; i + 1 < list.Length && list[i] != 0; i += 2)
-                if (list[i] == c.Id && (list[i + 1] & (int)kind) != 0)
+                if ((list[i] == c.Id || list[i] == TeamTalkBase.TT_TRANSMITUSERS_FREEFORALL) && (list[i + 1] & (int)kind) != 0)
                     return true;
             return false;
         }

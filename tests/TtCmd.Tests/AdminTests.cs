@@ -225,6 +225,11 @@ namespace TtCmd.Tests
                 App.Pick("Done", "Rights");
                 App.Prompt();
                 Assert.Contains(App.Items(), i => i.Text == "Rights: 14 of 24");
+                // The limit is typed in kbps and kept in bits per second.
+                App.Pick("Audio bitrate limit: none", "New account");
+                App.Type("64", "Audio bitrate limit, 0 to 1000");
+                App.Prompt();
+                Assert.Contains(App.Items(), i => i.Text == "Audio bitrate limit: 64 kbps");
                 App.Pick("Add account", "New account");
                 App.Wait("Added account olga.");
                 App.Prompt();
@@ -233,6 +238,7 @@ namespace TtCmd.Tests
                 App.Type("/accountinfo olga");
                 App.Wait("olga, normal account.");
                 Assert.Contains("Kick people", App.Wait("Rights: "));
+                App.Wait("Audio limit 64 kbps.");
                 Assert.True(LogsIn("olga"));
                 App.Type("/deleteaccount olga");
                 App.Type("yes", "Delete the account olga?");
