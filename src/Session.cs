@@ -857,9 +857,9 @@ namespace TtCmd
                     // An error for the pending join command ends the wait in Join with failure.
                     if (msg.nSource == joinCmd)
                         joinResult?.TrySetResult(false);
-                    // An error before login has completed counts as a failed login, so Login stops
+                    // An error before the logged-in event counts as a failed login, so Login stops
                     // waiting at once.
-                    if (!loginDone.IsSet)
+                    if (!loginOk && !loginDone.IsSet)
                     {
                         loginOk = false;
                         loginDone.Set();
