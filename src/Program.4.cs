@@ -475,8 +475,9 @@ namespace TtCmd
                 string result = form.ShowMenu(title, items, pos, onRight, allowDelete);
                 if (form.IsClosing) throw new QuitException();
                 // Ordinary keys and null go back to the caller. Slash input is handled here and
-                // the same menu is shown again.
-                if (result == null || !result.StartsWith("/")) return result;
+                // the same menu is shown again, as it is for other typed text that is no key.
+                if (result == null || items.Any(it => it.key == result) || result.StartsWith(MainForm.DeletePrefix)) return result;
+                if (!result.StartsWith("/")) continue;
                 if (result.Trim().Equals("/leave", StringComparison.OrdinalIgnoreCase))
                 {
                     if (session != null) throw new LeaveException();

@@ -682,7 +682,9 @@ namespace TtCmd
             Session s = session;
             // The new process reconnects to the same server and channel through its arguments.
             string args = sessionServer >= 0 ? "--connect " + sessionServer : "";
-            if (s != null && s.CurrentChannel > 0) args += " --channel " + s.CurrentChannel;
+            // The channel goes along only with its server; after a restore or a deleted server
+            // its ID would name a channel on another one.
+            if (s != null && sessionServer >= 0 && s.CurrentChannel > 0) args += " --channel " + s.CurrentChannel;
             ProcessStartInfo start = new ProcessStartInfo(exePath, args) { UseShellExecute = false, WorkingDirectory = dir };
             // The channel password goes in an environment variable, not in the command line.
             if (s != null && s.CurrentChannelPassword != "") start.EnvironmentVariables["TTCMD_CHANNEL_PW"] = s.CurrentChannelPassword;

@@ -879,10 +879,12 @@ namespace TtCmd
                     {
                         Out.Print("Joined " + ChannelName(joined.nChannelID));
                         Sounds.Play(Sounds.Kind.JoinedChannel);
-                        // The stored password is kept only when the joined channel is the one
-                        // requested. If the server moved us elsewhere, the password is cleared.
-                        if (joined.nChannelID != lastChannelId)
-                            lastChannelPw = joined.nChannelID == pendingJoinId ? pendingJoinPw : "";
+                        // The requested channel's password is stored, even when rejoining the last
+                        // channel. If the server moved us elsewhere, the password is cleared.
+                        if (joined.nChannelID == pendingJoinId)
+                            lastChannelPw = pendingJoinPw;
+                        else if (joined.nChannelID != lastChannelId)
+                            lastChannelPw = "";
                         lastChannelId = joined.nChannelID;
                         SaveLastChannel();
                         // Join waits for this: success means arriving in the requested channel,
@@ -1165,20 +1167,25 @@ namespace TtCmd
             // Stored normalized, as ConfirmSent compares the normalized echo.
             lock (awaitingEcho)
                 awaitingEcho.Add(text);
-            SendText(TextMsgType.MSGTYPE_CHANNEL, 0, Tt.GetMyChannelID(), text);
-            // If no echo arrives within a second, the message is confirmed anyway.
+            // Registered like Run's waits, so the server's answer completes it.
+            var answer = new TaskCompletionSource<bool>();
+            lock (waits)
+                waits[SendText(TextMsgType.MSGTYPE_CHANNEL, 0, Tt.GetMyChannelID(), text)] = answer;
+            // If no echo arrives within a second, the message is confirmed anyway, unless the
+            // server refused it.
             Task.Delay(1000).ContinueWith(_ =>
             {
-                if (running && ConfirmSent(text))
+                if (running && ConfirmSent(text) && !(answer.Task.IsCompleted && !answer.Task.Result))
                     Chat("Channel message sent: " + text, Sounds.Kind.MessageSent);
             });
         }
 
-        public void SendText(TextMsgType type, int toUser, int channel, string text)
+        /// <summary>Sends the text in pieces; returns the last piece's command id.</summary>
+        public int SendText(TextMsgType type, int toUser, int channel, string text)
         {
             text = Normalize(text);
             int me = Tt.GetMyUserID();
-            int pos = 0;
+            int pos = 0, id;
             // The do-while sends at least one message, so an empty text still goes out as a single
             // empty message.
             do
@@ -1210,9 +1217,10 @@ namespace TtCmd
                     szMessage = text.Substring(pos, taken),
                     bMore = pos + taken < text.Length
                 };
-                Tt.DoTextMessage(m);
+                id = Tt.DoTextMessage(m);
                 pos += taken;
             } while (pos < text.Length);
+            return id;
         }
 
         /// <summary>Sets the channel to rejoin on the next login.</summary>

@@ -215,6 +215,8 @@ namespace TtCmd.Tests
             try
             {
                 App.Type("/accounts");
+                // Typed text that is no item leaves the menu where it was.
+                App.Type("olga", "Accounts, ");
                 App.Pick("Add an account", "Accounts, ");
                 App.Pick("Username", "New account");
                 App.Type("olga", "Username");

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading;
 using BearWare;
 using Xunit;
 
@@ -111,6 +112,18 @@ namespace TtCmd.Tests
                 App.Wait("Error: Incorrect channel password");
                 App.Type("open sesame", "Password for Vault:");
                 App.Wait("Joined Vault");
+                // A changed password, typed on joining the same channel again, is the one kept.
+                int vault = App.Session.Tt.GetMyChannelID();
+                var ch = new Channel();
+                admin.Tt.GetChannel(vault, ref ch);
+                ch.szPassword = "new door";
+                Assert.True(admin.Run(() => admin.Tt.DoUpdateChannel(ch)));
+                Assert.True(admin.Run(() => admin.Tt.DoKickUser(App.Session.Tt.GetMyUserID(), vault)));
+                App.Wait("You were kicked from Vault");
+                App.Type("/join Vault");
+                App.Type("new door", "Password for Vault:");
+                App.Wait("Joined Vault");
+                Assert.Equal("new door", ((JObj)((SecureConfig)App.Get("config")).Servers[0]).Str("last_channel_pass"));
                 App.Type("/join " + App.Session.Tt.GetRootChannelID());
                 App.Wait("Joined root channel");
                 App.Type("/join Nowhere");
@@ -238,6 +251,9 @@ namespace TtCmd.Tests
                 App.Wait("Channel message from bob: bob here");
                 carol.SendChannelMessage("carol here");
                 App.Wait("Error: You may not send text in this channel");
+                // The refused message is not confirmed as sent a second later.
+                Thread.Sleep(1500);
+                Assert.DoesNotContain(App.Lines(), l => l.Contains("sent: carol here"));
                 // The ticks are read back; Everyone lets all talk again.
                 App.Type("/edit");
                 App.Pick("Who can talk", "Edit Class");
