@@ -457,9 +457,10 @@ namespace TtCmd
             else if (e.KeyCode == Keys.Escape)
             {
                 // Like everywhere else in the UI: Escape backs out of the menu (to main, or exits
-                // on the main menu) rather than re-reading it.
+                // on the main menu) rather than re-reading it. With nothing waiting, as on the
+                // input line, it goes to the owner, which stops a connect that is retrying.
                 e.SuppressKeyPress = true;
-                if (!waiting) return;
+                if (!waiting) { Escape?.Invoke(); return; }
                 string back = null;
                 foreach (var item in menuItems)
                     if (item.Value == "0") back = "0";

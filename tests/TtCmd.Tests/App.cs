@@ -41,6 +41,8 @@ namespace TtCmd.Tests
             ready.Wait(30000);
             Form = form;
             Set("form", form);
+            // As Main wires it: Escape stops a connect that is retrying.
+            form.Escape += () => Set("escape", true);
             Out.QuietSink = Add;
             Out.Sink = Add;
         }

@@ -323,6 +323,12 @@ namespace TtCmd.Tests
                 c.Set("auto_reconnect", true);
                 t = App.Run(() => App.Call("RunSession", 0));
                 App.Wait("Trying again in 1 seconds. Press Escape to stop.");
+                // Escape stops it, also where the menu a connect was picked from still has the keys.
+                App.Form.Invoke(new Action(() => typeof(MainForm).GetMethod("MenuKeyDown", Any).Invoke(App.Form, new object[] { null, new KeyEventArgs(Keys.Escape) })));
+                App.Wait("Disconnected.");
+                Assert.True(t.Join(10000));
+                t = App.Run(() => App.Call("RunSession", 0));
+                App.Wait("Trying again in 1 seconds. Press Escape to stop.");
                 p = ServerFixture.Start(port, state);
                 App.Wait("Joined Hall");
             }
