@@ -83,7 +83,7 @@ namespace TtCmd
             for (int i = 0; i < list.Length; i++) items.Add(((i + 1).ToString(), list[i].szDeviceName));
             // Devices are matched by id. If the saved device is not in the list, the cursor starts
             // on "none".
-            var held = AudioDevices.Find(config, key, devices); int sel = -1; if (held is SoundDevice cur) sel = Array.FindIndex(list, d => d.nDeviceID == cur.nDeviceID);
+            var saved = AudioDevices.Find(config, key, devices); int sel = -1; if (saved is SoundDevice cur) sel = Array.FindIndex(list, d => d.nDeviceID == cur.nDeviceID);
             var pick = Menu(title, items, sel >= 0 ? (sel + 1).ToString() : "none");
             if (pick == null) return;
             // Number keys are 1-based positions in list, so "1" maps to list[0].
@@ -391,7 +391,7 @@ namespace TtCmd
             // The rates below are the difference between two readings taken one second apart, so
             // each byte difference already is a per-second figure. This call blocks the command
             // loop for that second.
-            System.Threading.Thread.Sleep(1000);
+            Thread.Sleep(1000);
             var second = new ClientStatistics();
             // The result is not checked here, because the first reading already succeeded in this
             // session.
@@ -404,22 +404,22 @@ namespace TtCmd
             // received yet is left out rather than shown as zero.
             int ch = s.Tt.GetMyChannelID();
             if (ch <= 0) return;
-            var done = new List<string>();
+            var losses = new List<string>();
             // Your own user is left out, and names are sorted without regard to case.
             foreach (var u in UsersIn(s, ch).Where(u => u.nUserID != s.Tt.GetMyUserID()).OrderBy(Session.Nick, StringComparer.OrdinalIgnoreCase))
             {
-                var run = new UserStatistics();
-                if (s.Tt.GetUserStatistics(u.nUserID, ref run))
+                var stats = new UserStatistics();
+                if (s.Tt.GetUserStatistics(u.nUserID, ref stats))
                 {
                     // Lost plus received gives the packets that were sent. For example, 95
                     // received and 5 lost shows as 5%.
-                    long expected = run.nVoicePacketsRecv + run.nVoicePacketsLost;
+                    long expected = stats.nVoicePacketsRecv + stats.nVoicePacketsLost;
                     // A person with nothing received and nothing lost is skipped, which also
                     // avoids dividing by zero.
-                    if (expected > 0) done.Add(string.Format("{0} {1:0.#}%", Session.Nick(u), run.nVoicePacketsLost * 100.0 / expected));
+                    if (expected > 0) losses.Add(string.Format("{0} {1:0.#}%", Session.Nick(u), stats.nVoicePacketsLost * 100.0 / expected));
                 }
             }
-            Out.Print(done.Count == 0 ? "No voice received yet in your channel." : "Voice packets lost: " + string.Join(", ", done) + ".");
+            Out.Print(losses.Count == 0 ? "No voice received yet in your channel." : "Voice packets lost: " + string.Join(", ", losses) + ".");
         }
     }
 }

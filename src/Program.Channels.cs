@@ -19,12 +19,12 @@ namespace TtCmd
             {
                 // The channel is fetched again on every pass because an action in the previous
                 // pass may have changed or removed it.
-                var try_ = GetChannel(s, id);
-                if (try_ == null)
+                var found = GetChannel(s, id);
+                if (found == null)
                 {
                     Out.Print("That channel is gone."); return;
                 }
-                var ch = try_.Value;
+                var ch = found.Value;
                 bool mine = s.Tt.GetMyChannelID() == id;
                 bool amOp = s.Tt.IsChannelOperator(
                         s.Tt.GetMyUserID(), id);
@@ -148,9 +148,9 @@ namespace TtCmd
                 + (ch.bPassword ? "yes" : "no")
                 + ", max " + ch.nMaxUsers + " people, file space "
                 + QuotaText(ch.nDiskQuota) + ".");
-            string on = TypeNames(ch.uChannelType);
-            Out.Print(on == "" ? "Normal channel."
-                    : on + ".");
+            string types = TypeNames(ch.uChannelType);
+            Out.Print(types == "" ? "Normal channel."
+                    : types + ".");
             Out.Print("Audio " + CodecText(ch.audiocodec) + ".");
             if (ch.audiocfg.bEnableAGC)
             {

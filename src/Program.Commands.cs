@@ -190,7 +190,7 @@ namespace TtCmd
                                     // A named channel that is not found is reported; a picker that
                                     // is cancelled just ends without a message.
                                     if (parts.Length > 2 && !chosenMove.HasValue) { Out.Print("Channel " + parts[2] + " not found."); break; }
-                                    if (chosenMove.HasValue) { int id = chosenMove.Value; MoveUser(s, mover, id); }
+                                    if (chosenMove.HasValue) MoveUser(s, mover, chosenMove.Value);
                                     break;
                                 }
                             case "/files":
@@ -240,9 +240,9 @@ namespace TtCmd
                                                 ChannelDetails(s, show.Value);
                                             break;
                                         case "/edit":
-                                            Channel? e = GetChannel(s, channel);
-                                            if (e.HasValue && Allowed(s, UserRight.USERRIGHT_MODIFY_CHANNELS, "change this channel", channel))
-                                                EditChannel(s, e.Value);
+                                            Channel? editing = GetChannel(s, channel);
+                                            if (editing.HasValue && Allowed(s, UserRight.USERRIGHT_MODIFY_CHANNELS, "change this channel", channel))
+                                                EditChannel(s, editing.Value);
                                             break;
                                         case "/delete": DeleteChannel(s, channel); break;
                                         case "/opme": BecomeOperator(s, channel, q == "" ? null : q); break;
@@ -598,14 +598,14 @@ namespace TtCmd
             {
                 string running = ArtifactInfo(exePath);
                 watcher = new FileSystemWatcher(dir, Path.GetFileName(exePath)) { NotifyFilter = NotifyFilters.FileName | NotifyFilters.Size | NotifyFilters.LastWrite };
-                FileSystemEventHandler mine = (sender, e) =>
+                FileSystemEventHandler onChange = (sender, e) =>
                 {
                     try
                     {
                         // A rename to "checked" while the program file still exists is passed over
                         // rather than taken for an update.
                         if (e.ChangeType == WatcherChangeTypes.Renamed && string.Equals(e.Name, File.Exists(exePath) ? "checked" : null, StringComparison.OrdinalIgnoreCase)) return;
-                        string file = File.Exists(exePath) ? exePath : (e is RenamedEventArgs ? ((RenamedEventArgs)e).FullPath : e.FullPath);
+                        string file = File.Exists(exePath) ? exePath : e.FullPath;
                         if (!File.Exists(file) || File.GetLastWriteTimeUtc(file) == started) return;
                         // The same build information as the running file means nothing new has
                         // come, whatever the time says.
@@ -619,11 +619,11 @@ namespace TtCmd
                     }
                     catch { }
                 };
-                watcher.Changed += mine;
-                watcher.Created += mine;
+                watcher.Changed += onChange;
+                watcher.Created += onChange;
                 // Renamed events have their own handler type, so they are routed through the same
                 // check.
-                watcher.Renamed += (sender, e) => mine(sender, e);
+                watcher.Renamed += (sender, e) => onChange(sender, e);
                 watcher.EnableRaisingEvents = true;
             }
             catch { }

@@ -10,7 +10,7 @@ namespace TtCmd
 {
     static partial class Program
     {
-        static BearWare.Channel ClassroomMenu(Session s, BearWare.Channel ch)
+        static Channel ClassroomMenu(Session s, Channel ch)
         {
             var pairs = new Dictionary<int, int>();
             // transmitUsers holds up to 128 (user ID, flags) pairs laid out flat, ID at even index
@@ -19,8 +19,8 @@ namespace TtCmd
             // Ticking Everyone replaces every listed pair with the free-for-all ID, so all in the
             // channel may talk; unticking it takes that ID out again.
             const int all = TeamTalkBase.TT_TRANSMITUSERS_FREEFORALL;
-            var items = new List<TtCmd.Program.Field> { Bool("all", "Everyone", () => pairs.ContainsKey(all), v => { if (v == true) { pairs.Clear(); pairs[all] = (int)Rights.Text; } else pairs.Remove(all); }) };
-            foreach (var u in UsersIn(s, ch.nChannelID).OrderBy<BearWare.User, string>(Session.Nick, System.StringComparer.OrdinalIgnoreCase))
+            var items = new List<Field> { Bool("all", "Everyone", () => pairs.ContainsKey(all), v => { if (v == true) { pairs.Clear(); pairs[all] = (int)Rights.Transmit; } else pairs.Remove(all); }) };
+            foreach (var u in UsersIn(s, ch.nChannelID).OrderBy<User, string>(Session.Nick, StringComparer.OrdinalIgnoreCase))
             {
                 var id = u.nUserID;
                 // Each user box reads and writes the shared pairs dictionary, so toggling a user
@@ -28,10 +28,10 @@ namespace TtCmd
                 items.Add(Bool("u" + id, Session.Nick(u), () => pairs.ContainsKey(id), v =>
                 {
                     // Removing first keeps one entry per user; a ticked box then stores
-                    // Rights.Text as that user's value, replacing whatever value was read from the
+                    // Rights.Transmit as that user's value, replacing whatever value was read from the
                     // channel.
                     pairs.Remove(id);
-                    if (v == true) pairs[id] = (int)Rights.Text;
+                    if (v == true) pairs[id] = (int)Rights.Transmit;
                 }));
             }
             Form("Who can talk", items, new List<(string, string)> { ("0", "Done") });
@@ -65,7 +65,7 @@ namespace TtCmd
         /// Edits a copy of the codec settings; Cancel returns the untouched start value, Done
         /// returns the edited copy.
         /// </summary>
-        static BearWare.AudioCodec CodecMenu(BearWare.AudioCodec start)
+        static AudioCodec CodecMenu(AudioCodec start)
         {
             // AudioCodec is a struct, so c is a separate copy and the field setters below never
             // touch start.
@@ -181,8 +181,8 @@ namespace TtCmd
                     // number or name and prints or asks when needed.
                     if (rest == "") { MenuConnect(); return true; }
                     {
-                        var i0 = FindServer(rest);
-                        if (i0 != null) { var chosen = i0.Value; RunSession(chosen); }
+                        var index = FindServer(rest);
+                        if (index != null) RunSession(index.Value);
                     }
                     return true;
                 case "/addserver": MenuAddServer(); return true;
@@ -190,27 +190,27 @@ namespace TtCmd
                 case "/editserver":
                     if (rest == "") { MenuManageServers(); return true; }
                     {
-                        var i0 = FindServer(rest);
-                        if (i0 != null) { var n = i0.Value; EditServer(n); }
+                        var index = FindServer(rest);
+                        if (index != null) EditServer(index.Value);
                     }
                     return true;
                 case "/deleteserver":
                     if (rest == "") { Out.Print("Usage: /deleteserver name"); return true; }
                     {
-                        var i0 = FindServer(rest);
-                        if (i0 != null) { var n = i0.Value; DeleteServer(n); }
+                        var index = FindServer(rest);
+                        if (index != null) DeleteServer(index.Value);
                     }
                     return true;
                 case "/autoreconnect":
                     // Auto-reconnect counts as on only when AutoServerIndex returns a server.
-                    if (rest == "") { var i0 = AutoServerIndex(); if (i0 != null) { var n = i0.Value; Out.Print("Auto-reconnect on, " + Server(n).Str("name", "") + "."); } else Out.Print("Auto-reconnect off."); return true; }
+                    if (rest == "") { var index = AutoServerIndex(); if (index != null) Out.Print("Auto-reconnect on, " + Server(index.Value).Str("name", "") + "."); else Out.Print("Auto-reconnect off."); return true; }
                     // Turning it off also resets the stored index to -1 so no server stays marked
                     // for automatic login.
                     if (rest.Equals("off", StringComparison.OrdinalIgnoreCase)) { S["auto_reconnect"] = false; S["auto_login_idx"] = -1L; config.Save(); Out.Print("Auto-reconnect off."); return true; }
                     {
-                        var i0 = FindServer(rest);
-                        if (i0 == null) return true;
-                        var n = i0.Value;
+                        var index = FindServer(rest);
+                        if (index == null) return true;
+                        var n = index.Value;
                         // The index is stored as long, matching how the settings store numbers
                         // elsewhere here.
                         S["auto_login_idx"] = (long)n;
@@ -280,9 +280,9 @@ namespace TtCmd
                     var devs = AudioDevices.List();
                     // The tuple gives the settings key, the label and whether "none" is accepted;
                     // only Input 2 can be set to none.
-                    var (key, label, isInput) = cmd == "/output" ? ("output_device_id", "Output device", false) : cmd == "/input1" ? ("input_device_id", "Input 1", false) : ("input_device_id_2", "Input 2", true);
-                    if (rest == "") { PickDevice(devs, key, label, isInput); return true; }
-                    if (isInput && rest.Equals("none", StringComparison.OrdinalIgnoreCase))
+                    var (key, label, allowNone) = cmd == "/output" ? ("output_device_id", "Output device", false) : cmd == "/input1" ? ("input_device_id", "Input 1", false) : ("input_device_id_2", "Input 2", true);
+                    if (rest == "") { PickDevice(devs, key, label, allowNone); return true; }
+                    if (allowNone && rest.Equals("none", StringComparison.OrdinalIgnoreCase))
                     {
                         AudioDevices.Choose(config, key, null);
                         // Audio is reinitialised under audioLock so the session picks up the new
@@ -293,7 +293,7 @@ namespace TtCmd
                     var matches = AudioDevices.Choices(devs, key).Where(d => d.szDeviceName.IndexOf(rest, StringComparison.OrdinalIgnoreCase) >= 0).ToArray();
                     if (matches.Length == 0) { Out.Print("No device matches " + rest + "."); return true; }
                     // More than one name match opens the picker instead of guessing a device.
-                    if (matches.Length > 1) { PickDevice(devs, key, label, isInput); return true; }
+                    if (matches.Length > 1) { PickDevice(devs, key, label, allowNone); return true; }
                     AudioDevices.Choose(config, key, matches[0]);
                     // Only an output change needs the sound effects moved to the new device.
                     if (key == "output_device_id") RefreshSoundOutput();
@@ -328,24 +328,24 @@ namespace TtCmd
                         case "/addaccount":
                             // The first word is the username and the rest of the line, spaces
                             // included, is passed as the second value.
-                            var parts3 = rest.Split(new[] { ' ' }, 2, StringSplitOptions.RemoveEmptyEntries);
-                            AddAccount(s, parts3.Length > 0 ? parts3[0] : null, parts3.Length > 1 ? parts3[1] : null);
+                            var words = rest.Split(new[] { ' ' }, 2, StringSplitOptions.RemoveEmptyEntries);
+                            AddAccount(s, words.Length > 0 ? words[0] : null, words.Length > 1 ? words[1] : null);
                             break;
                         case "/editaccount": case "/account":
                             if (rest == "") { MenuAccounts(s); break; }
-                            var fa = FindAccount(s, rest);
-                            if (fa != null) { var uu = fa.Value; AccountForm(s, PreparedAccount(uu), false); }
+                            var editFound = FindAccount(s, rest);
+                            if (editFound != null) AccountForm(s, PreparedAccount(editFound.Value), false);
                             break;
                         case "/deleteaccount":
                             if (rest == "") { Out.Print("Usage: /deleteaccount username"); break; }
-                            var dd = FindAccount(s, rest);
-                            if (dd != null) { var e = dd.Value; DeleteAccount(s, e.szUsername); }
+                            var deleteFound = FindAccount(s, rest);
+                            if (deleteFound != null) DeleteAccount(s, deleteFound.Value.szUsername);
                             break;
                         case "/server": MenuServer(s); break;
                         case "/accountinfo":
                             if (rest == "") { Out.Print("Usage: /accountinfo username"); break; }
-                            var ff = FindAccount(s, rest);
-                            if (ff != null) { var aa = ff.Value; AccountDetails(s, aa); }
+                            var infoFound = FindAccount(s, rest);
+                            if (infoFound != null) AccountDetails(s, infoFound.Value);
                             break;
                     }
                     return true;
@@ -458,7 +458,7 @@ namespace TtCmd
 
         static void MenuNotifications()
         {
-            var items = new List<TtCmd.Program.Field> { Bool("on", "Notifications", () => S.Bool("notifications", true), v => config.Set("notifications", v)) };
+            var items = new List<Field> { Bool("on", "Notifications", () => S.Bool("notifications", true), v => config.Set("notifications", v)) };
             foreach (var n in NotifyList)
             {
                 bool def = n.Item3;

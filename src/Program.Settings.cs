@@ -103,10 +103,10 @@ internal static partial class Program
         string item = "1";
         while (true)
         {
-            int? autoI = AutoServerIndex();
+            int? autoIndex = AutoServerIndex();
             string pick = Menu("Settings", new List<(string, string)>
             {
-                ("1", "Auto-reconnect: " + (autoI is { } i ? "on, " + Server(i).Str("name") : "off")),
+                ("1", "Auto-reconnect: " + (autoIndex is { } i ? "on, " + Server(i).Str("name") : "off")),
                 ("2", $"Reconnect interval: {config.GetInt("reconnect_interval")} seconds"),
                 ("3", "Audio settings"),
                 ("4", "Speak messages when ttcmd is in the background: " + (S.Bool("speak_in_background", true) ? "on" : "off")),
@@ -278,11 +278,11 @@ internal static partial class Program
                     MenuHearMyself(devices);
                     continue;
                 case "sv":
-                    int? svv = AskInt("Sounds volume, 0 to 100 (50 is normal):");
-                    if (svv == null) { continue; }
-                    if (svv < 0 || svv > 100) { Out.Print("Sounds volume must be from 0 to 100."); continue; }
-                    config.Set("sounds_volume", (long)svv.Value); Sounds.Play(Sounds.Kind.ChannelMessage);
-                    Out.Print($"Sounds volume {svv}");
+                    int? soundsVolume = AskInt("Sounds volume, 0 to 100 (50 is normal):");
+                    if (soundsVolume == null) { continue; }
+                    if (soundsVolume < 0 || soundsVolume > 100) { Out.Print("Sounds volume must be from 0 to 100."); continue; }
+                    config.Set("sounds_volume", (long)soundsVolume.Value); Sounds.Play(Sounds.Kind.ChannelMessage);
+                    Out.Print($"Sounds volume {soundsVolume}");
                     continue;
                 case "9":
                     MenuVoiceProcessing();

@@ -232,7 +232,7 @@ namespace TtCmd
             try
             {
                 // Saving first makes the files read below match the settings in memory.
-                config.Save();            // the file on disk is current
+                config.Save();
                 var backup = new JObj
                 {
                     { "ttcmd_backup", 1L },

@@ -30,7 +30,7 @@ namespace TtCmd
         }
 
         // The account form's rights editor: Done gives the rights, Cancel null.
-        static UserRight? AutoRights(UserAccount a)
+        static UserRight? RightsMenu(UserAccount a)
         {
             UserRight rights = a.uUserRights;
             var fields = RightList.Select((r, i) => Bool("r" + i, r.text, () => (rights & r.r) != 0,

@@ -187,9 +187,9 @@ namespace TtCmd
             {
                 get
                 {
-                    string b = Show();
+                    string shown = Show();
                     // With an empty value the label stands alone, with no trailing colon.
-                    return b == "" ? Label : Label + ": " + b;
+                    return shown == "" ? Label : Label + ": " + shown;
                 }
             }
         }
@@ -206,18 +206,18 @@ namespace TtCmd
             // setting.
             if (key != "p1" && key != "p2") return null;
             int input = key == "p1" ? 1 : 2;
-            string K = "pan_input" + input;
+            string panKey = "pan_input" + input;
             // Rounds the stored pan to the nearest multiple of five before stepping, then clamps
             // to -100..100; a stored 37 stepped right gives 35 + 5 = 40, and 100 stepped right
             // stays 100.
-            double v = Math.Max(-100, Math.Min(100, Math.Round(S.Num(K, 0) / 5) * 5 + dir * 5));
-            S[K] = (long)v;
+            double v = Math.Max(-100, Math.Min(100, Math.Round(S.Num(panKey, 0) / 5) * 5 + dir * 5));
+            S[panKey] = (long)v;
             Sounds.PlayPan(v / 100);
-            Session heard = session;
+            Session current = session;
             // When the mixer is not active and the pan is off center, audio has to be set up again
             // for the pan to take effect; otherwise the pans are applied to the running session
             // directly.
-            if (heard != null && !heard.MixerActive && v != 0)
+            if (current != null && !current.MixerActive && v != 0)
             {
                 // Setting the audio up again runs on a thread of its own, one at a time.
                 if (Interlocked.Exchange(ref panSwitching, 1) == 0)
@@ -226,12 +226,12 @@ namespace TtCmd
                         // The flag is cleared in finally so a failed setup never blocks later pan
                         // changes; the lock keeps this setup from overlapping other audio device
                         // work.
-                        try { lock (audioLock) heard.ReinitAudio(masterMuted); }
+                        try { lock (audioLock) current.ReinitAudio(masterMuted); }
                         finally { panSwitching = 0; }
                     });
             }
-            else if (heard != null)
-                heard.ApplyPans();
+            else if (current != null)
+                current.ApplyPans();
             string said = "Input " + input + " " + PanText(v);
             // The first call creates a timer that is disposed at once, so the line after it never
             // needs a null check.
@@ -252,18 +252,18 @@ namespace TtCmd
         }
 
         // One pass over the channel list, a child after its own, each level sorted by name.
-        static void AddChannelTree(int parent, ref ChannelLists a)
+        static void AddChannelTree(int parent, ref ChannelLists lists)
         {
             // Depth first: each channel is added right before its own children, and siblings are
             // ordered by name ignoring case, so "alpha" comes before "Beta".
-            foreach (Channel ch in a.all.Where(delegate (Channel c) { return c.nParentID == parent; })
+            foreach (Channel ch in lists.all.Where(delegate (Channel c) { return c.nParentID == parent; })
                 .OrderBy(delegate (Channel c) { return c.szName; }, StringComparer.OrdinalIgnoreCase))
             {
-                a.list.Add(ch);
+                lists.list.Add(ch);
                 // The recursion ends because a channel is added only under its parent's ID; a
                 // channel whose parent ID matches no listed channel, other than the starting
                 // parent, is never reached.
-                AddChannelTree(ch.nChannelID, ref a);
+                AddChannelTree(ch.nChannelID, ref lists);
             }
         }
 

@@ -270,7 +270,7 @@ namespace TtCmd
                 }, () => a.uUserType, v => a.uUserType = v),
                 Text("note", "Note", () => a.szNote, v => a.szNote = v),
                 Text("init", "Channel to join at login", () => a.szInitChannel, v => a.szInitChannel = v),
-                Do("rights", "Rights", () => { var x = AutoRights(a); if (x.HasValue) { a.uUserRights = x.GetValueOrDefault(); } }),
+                Do("rights", "Rights", () => { var x = RightsMenu(a); if (x.HasValue) { a.uUserRights = x.GetValueOrDefault(); } }),
                 Do("ops", "Operator in channels", () => a = AutoOpMenu(s, a)),
                 Number("bps", "Audio bitrate limit", () => a.nAudioCodecBpsLimit / 1000,
                     v => a.nAudioCodecBpsLimit = v * 1000, 0, 1000, 8, "",
@@ -303,12 +303,12 @@ namespace TtCmd
             var title = isNew ? "New account" : "Account " + original;
             while (true)
             {
-                var done = Form(title, fields, extra);
-                if (done == null || done == "0")
+                var pick = Form(title, fields, extra);
+                if (pick == null || pick == "0")
                 {
                     return;
                 }
-                if (done == "delete")
+                if (pick == "delete")
                 {
                     // If the delete fails or is declined, the form stays open.
                     if (DeleteAccount(s, original))
@@ -341,7 +341,7 @@ namespace TtCmd
                 var key = "c" + c.nChannelID;
                 var line = ChannelLine(s, c, true).Split(',')[0];
                 var parent = c.nParentID > 0
-                    ? GetChannel(s, c.nParentID) is BearWare.Channel p && p.szName != "" ? ", in " + p.szName : ""
+                    ? GetChannel(s, c.nParentID) is Channel p && p.szName != "" ? ", in " + p.szName : ""
                     : "";
                 return Bool(key, line + parent, () => ids.Contains(c.nChannelID), on =>
                 {
@@ -407,12 +407,12 @@ namespace TtCmd
                 Step = d => set(Math.Max(min, Math.Min(max, get() + d * step))),
                 OnEnter = () =>
                 {
-                    var text = AskInt(string.Format("{0}, {1} to {2}{3}:", label, min, max, unit));
-                    if (text == null)
+                    var typed = AskInt(string.Format("{0}, {1} to {2}{3}:", label, min, max, unit));
+                    if (typed == null)
                     {
                         return;
                     }
-                    var n = (int)text;
+                    var n = (int)typed;
                     // A typed value out of range is refused whole, unlike the arrow steps, which
                     // clamp.
                     if (n < min || n > max)

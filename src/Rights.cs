@@ -5,6 +5,6 @@ namespace TtCmd
     internal static class Rights
     {
         // What a ticked user may send in a classroom channel: voice and channel text.
-        public const StreamType Text = StreamType.STREAMTYPE_VOICE | StreamType.STREAMTYPE_CHANNELMSG;
+        public const StreamType Transmit = StreamType.STREAMTYPE_VOICE | StreamType.STREAMTYPE_CHANNELMSG;
     }
 }
