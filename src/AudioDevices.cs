@@ -47,9 +47,9 @@ namespace TtCmd
         /// <summary>The SDK's default output or input device id.</summary>
         public static int Default(bool output)
         {
-            int input = -1, outputId = -1;
-            TeamTalkBase.GetDefaultSoundDevices(ref input, ref outputId);
-            return output ? outputId : input;
+            int inputId = -1, outputId = -1;
+            TeamTalkBase.GetDefaultSoundDevices(ref inputId, ref outputId);
+            return output ? outputId : inputId;
         }
 
         /// <summary>A device saved by number (nDeviceID) becomes its szDeviceID string.</summary>

@@ -68,7 +68,7 @@ namespace TtCmd
         {
             // A value of any other type gives its ToString text. The fallback is used only when
             // the key is absent or maps to null.
-            return (this[key] as string) ?? this[key]?.ToString() ?? fallback;
+            return this[key]?.ToString() ?? fallback;
         }
     }
 

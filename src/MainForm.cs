@@ -69,7 +69,7 @@ namespace TtCmd
 
             tray = new NotifyIcon { Text = "ttcmd" };
             try { tray.Icon = System.Drawing.Icon.ExtractAssociatedIcon(Application.ExecutablePath); }
-            catch { tray.Icon = System.Drawing.SystemIcons.Application; }
+            catch { tray.Icon = SystemIcons.Application; }
             try { Icon = tray.Icon; } catch { }
             var trayMenu = new ContextMenuStrip();
             trayMenu.Items.Add("Open ttcmd", null, (_, _) => RestoreFromTray());

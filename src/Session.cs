@@ -533,10 +533,10 @@ namespace TtCmd
                 AudioBlock b = new AudioBlock
                 {
                     nStreamID = mixerStreamId,
-                    nSampleRate = 48000,
+                    nSampleRate = Mixer.Rate,
                     nChannels = 2,
                     lpRawAudio = pin.AddrOfPinnedObject(),
-                    nSamples = 480
+                    nSamples = Mixer.Frames
                 };
                 Tt.InsertAudioBlock(b);
             }

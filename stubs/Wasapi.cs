@@ -11,20 +11,20 @@ namespace TtCmd
     {
         public readonly int SampleRate = 44100, Channels = 1;
         private readonly StandIn.Device device;
-        private readonly Action<short[]> data;
+        private readonly Action<short[]> onBlock;
         private StandIn.Capture capture;
 
-        public WasapiCapture(string deviceId, bool loopback, Action<short[]> data)
+        public WasapiCapture(string deviceId, bool loopback, Action<short[]> onBlock)
         {
             device = StandIn.Devices.Find(deviceId);
             if (device == null)
                 throw new InvalidOperationException("The device " + deviceId + " is not plugged in.");
-            this.data = data;
+            this.onBlock = onBlock;
         }
 
         public void Start()
         {
-            capture = new StandIn.Capture(device, SampleRate, Channels, SampleRate / 100, data);
+            capture = new StandIn.Capture(device, SampleRate, Channels, SampleRate / 100, onBlock);
         }
 
         public void Dispose()
@@ -78,7 +78,7 @@ namespace TtCmd
 
         public void Start()
         {
-            playback = new StandIn.Playback(device, 48000, 2);
+            playback = new StandIn.Playback(device, Mixer.Rate, 2);
         }
 
         public void Write(short[] samples, int count)

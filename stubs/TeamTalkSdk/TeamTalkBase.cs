@@ -477,8 +477,8 @@ namespace BearWare
 
         public int GetChannelIDFromPath(string path)
         {
-            string name = (path ?? "").Trim('/');
-            string want = name == "" ? "/" : "/" + name + "/";
+            string trimmed = (path ?? "").Trim('/');
+            string want = trimmed == "" ? "/" : "/" + trimmed + "/";
             lock (sync)
                 foreach (int id in channels.Keys.ToList())
                 {
