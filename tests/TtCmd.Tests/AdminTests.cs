@@ -6,7 +6,7 @@ using Xunit;
 
 namespace TtCmd.Tests
 {
-    /// <summary>Files, bans, accounts, server settings and statistics (jobs 26 to 30).</summary>
+    /// <summary>Files, bans, accounts, server settings and statistics.</summary>
     public class AdminTests : IClassFixture<ServerFixture>
     {
         readonly ServerFixture server;
@@ -100,8 +100,8 @@ namespace TtCmd.Tests
                 App.Type("/files");
                 App.Pick("huge.bin", "Files in root channel");
                 App.Wait("Downloading huge.bin.");
-                var running = (System.Collections.IDictionary)App.Get("transfers");
-                App.Until(() => { lock (running) return running.Count > 0; });
+                var transfers = (System.Collections.IDictionary)App.Get("transfers");
+                App.Until(() => { lock (transfers) return transfers.Count > 0; });
                 App.Type("/cancel", "Files in root channel");
                 App.Wait("Cancelled download of huge.bin.");
                 Assert.Empty(Directory.GetFiles((string)App.Call("DownloadsFolder"), "huge*.bin"));

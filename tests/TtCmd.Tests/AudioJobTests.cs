@@ -8,7 +8,7 @@ using Xunit;
 namespace TtCmd.Tests
 {
     /// <summary>
-    /// The audio jobs (31 to 36) against the server stand-in, each test with a fresh folder of
+    /// The audio features against the server stand-in, each test with a fresh folder of
     /// stand-in sound devices: Speakers, where the program plays, Microphone (440 Hz), Line in
     /// (660 Hz) and Other, where a second person hears.
     /// </summary>

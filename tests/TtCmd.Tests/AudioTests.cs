@@ -14,8 +14,8 @@ namespace TtCmd.Tests
             int n = s.Length / 2;
             for (int i = 0; i < n; i++)
             {
-                re += s[2 * i + ch] * Math.Cos(2 * Math.PI * f * i / 48000);
-                im += s[2 * i + ch] * Math.Sin(2 * Math.PI * f * i / 48000);
+                re += s[2 * i + ch] * Math.Cos(2 * Math.PI * f * i / Mixer.Rate);
+                im += s[2 * i + ch] * Math.Sin(2 * Math.PI * f * i / Mixer.Rate);
             }
             return 2 * Math.Sqrt(re * re + im * im) / n;
         }
@@ -24,7 +24,7 @@ namespace TtCmd.Tests
         {
             var s = new short[frames * 2];
             for (int i = 0; i < frames; i++)
-                s[2 * i] = s[2 * i + 1] = (short)(4000 * Math.Sin(2 * Math.PI * f * i / 48000));
+                s[2 * i] = s[2 * i + 1] = (short)(4000 * Math.Sin(2 * Math.PI * f * i / Mixer.Rate));
             return s;
         }
 

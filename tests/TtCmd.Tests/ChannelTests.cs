@@ -280,7 +280,7 @@ namespace TtCmd.Tests
             var admin = Admin();
             Account(admin, "bob");
             Account(admin, "carol");
-            int den = Make(admin, "/", "Lair", "", "oppw");
+            int lair = Make(admin, "/", "Lair", "", "oppw");
             var t = App.Connect(server, "bob", "bobpass");
             var carol = App.Other(server, "carol", "carolpass", "Lair");
             try
@@ -307,7 +307,7 @@ namespace TtCmd.Tests
                 App.Type("/user carol");
                 App.Pick("Make operator", "carol");
                 App.Wait("carol is now operator.");
-                Assert.True(App.Session.Tt.IsChannelOperator(carol.Tt.GetMyUserID(), den));
+                Assert.True(App.Session.Tt.IsChannelOperator(carol.Tt.GetMyUserID(), lair));
                 App.Type("0", "carol");
                 App.Type("/channel");
                 App.Pick("Stop being operator", "Lair");

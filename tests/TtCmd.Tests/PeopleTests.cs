@@ -5,7 +5,7 @@ using Xunit;
 
 namespace TtCmd.Tests
 {
-    /// <summary>People: the person menu, who and hearing, nicknames, moderation, volume and position (jobs 21 to 25).</summary>
+    /// <summary>People: the person menu, who and hearing, nicknames, moderation, volume and position.</summary>
     public class PeopleTests : IClassFixture<ServerFixture>
     {
         readonly ServerFixture server;

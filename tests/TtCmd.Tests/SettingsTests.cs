@@ -4,7 +4,7 @@ using Xunit;
 
 namespace TtCmd.Tests
 {
-    /// <summary>Settings, backup, updates, start-up, chat logs and notifications (issue 4).</summary>
+    /// <summary>Settings, backup, updates, start-up, chat logs and notifications.</summary>
     public class SettingsTests
     {
         [Fact]
@@ -39,12 +39,12 @@ namespace TtCmd.Tests
             c.Save();
             // Restore ends by restarting the program; a program file that cannot start stops it
             // there instead of ending the test run.
-            object exe = App.Get("exePath");
+            object exePath = App.Get("exePath");
             App.Set("exePath", Path.Combine(dir, "none.exe"));
             var t = App.Command("/restore " + file);
             App.Pick("Yes", "Replace all");
             t.Join();
-            App.Set("exePath", exe);
+            App.Set("exePath", exePath);
             var back = new SecureConfig(dir, "PASSWORDLESS_MODE_ACTIVE");
             Assert.True(back.Load());
             Assert.Equal("Home", ((JObj)back.Servers[0]).Str("name"));
