@@ -57,7 +57,7 @@ namespace TtCmd
                     var typed = AskInt("Volume, 1 to 100 (50 is normal):");
                     // A cancelled prompt changes nothing and skips the monitor restart.
                     if (typed == null) continue;
-                    v = typed.GetValueOrDefault();
+                    v = typed.Value;
                     // Values outside 1 to 100 are rejected without saving, and the monitor restart
                     // is skipped.
                     if (v < 1 || v > 100) { Out.Print("Volume must be from 1 to 100."); continue; }
@@ -192,7 +192,7 @@ namespace TtCmd
                 case "/channelbans":
                     // With no name given, the current channel is used. A name that cannot be found
                     // ends the command with a message.
-                    int cid = s.Tt.GetMyChannelID(); if (rest != "") { var found = s.FindChannel(rest); if (found == null) { Out.Print("Channel " + rest + " not found."); return true; } cid = found.GetValueOrDefault(); }
+                    int cid = s.Tt.GetMyChannelID(); if (rest != "") { var found = s.FindChannel(rest); if (found == null) { Out.Print("Channel " + rest + " not found."); return true; } cid = found.Value; }
                     // A channel id of 0 or less means you are not in a channel. That value would
                     // otherwise open the server bans.
                     if (cid <= 0) { Out.Print("Join a channel first, with /join."); return true; }
@@ -216,7 +216,7 @@ namespace TtCmd
                 // id that person has now.
                 var again = s.LastDmUsername != "" ? s.Users().Cast<User?>().FirstOrDefault(x => x.Value.szUsername == s.LastDmUsername) : null;
                 if (again == null) { Out.Print("They are not on the server any more."); return; }
-                u = again.GetValueOrDefault();
+                u = again.Value;
             }
             var other = Session.Nick(u);
             // Empty or cancelled input sends nothing.

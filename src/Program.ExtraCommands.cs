@@ -15,11 +15,11 @@ namespace TtCmd
             var pairs = new Dictionary<int, int>();
             // transmitUsers holds up to 128 (user ID, flags) pairs laid out flat, ID at even index
             // and value at the following odd index; a zero ID marks an unused slot and is skipped.
-            for (var i = 0; i < 128; i += 1) if (ch.transmitUsers[i * 2] != 0) pairs[ch.transmitUsers[i * 2]] = ch.transmitUsers[i * 2 + 1];
+            for (var i = 0; i < 128; i++) if (ch.transmitUsers[i * 2] != 0) pairs[ch.transmitUsers[i * 2]] = ch.transmitUsers[i * 2 + 1];
             // Ticking Everyone replaces every listed pair with the free-for-all ID, so all in the
             // channel may talk; unticking it takes that ID out again.
             const int all = TeamTalkBase.TT_TRANSMITUSERS_FREEFORALL;
-            var items = new List<Field> { Bool("all", "Everyone", () => pairs.ContainsKey(all), v => { if (v == true) { pairs.Clear(); pairs[all] = (int)Rights.Transmit; } else pairs.Remove(all); }) };
+            var items = new List<Field> { Bool("all", "Everyone", () => pairs.ContainsKey(all), v => { if (v) { pairs.Clear(); pairs[all] = (int)Rights.Transmit; } else pairs.Remove(all); }) };
             foreach (var u in UsersIn(s, ch.nChannelID).OrderBy<User, string>(Session.Nick, StringComparer.OrdinalIgnoreCase))
             {
                 var id = u.nUserID;
@@ -31,7 +31,7 @@ namespace TtCmd
                     // Rights.Transmit as that user's value, replacing whatever value was read from the
                     // channel.
                     pairs.Remove(id);
-                    if (v == true) pairs[id] = (int)Rights.Transmit;
+                    if (v) pairs[id] = (int)Rights.Transmit;
                 }));
             }
             Form("Who can talk", items, new List<(string, string)> { ("0", "Done") });
@@ -82,17 +82,17 @@ namespace TtCmd
             // becomes 64000.
             items.Add(Only(Number("obit", "Bitrate", () => c.opus.nBitRate / 1000, v => c.opus.nBitRate = v * 1000, 6, 510, 8, " kbps", null), () => c.nCodec == Codec.OPUS_CODEC));
             // Each toggle sets one Opus switch and keeps the others as they were.
-            items.Add(Only(Bool("ovbr", "Variable bitrate", () => c.opus.bVBR, v => c.opus.bVBR = v == true), () => c.nCodec == Codec.OPUS_CODEC));
-            items.Add(Only(Bool("ovbrc", "Constrained variable bitrate", () => c.opus.bVBRConstraint, v => c.opus.bVBRConstraint = v == true), () => c.nCodec == Codec.OPUS_CODEC));
+            items.Add(Only(Bool("ovbr", "Variable bitrate", () => c.opus.bVBR, v => c.opus.bVBR = v), () => c.nCodec == Codec.OPUS_CODEC));
+            items.Add(Only(Bool("ovbrc", "Constrained variable bitrate", () => c.opus.bVBRConstraint, v => c.opus.bVBRConstraint = v), () => c.nCodec == Codec.OPUS_CODEC));
             items.Add(Only(Number("ocx", "Complexity", () => c.opus.nComplexity, v => c.opus.nComplexity = v, 0, 10, 1, "", null), () => c.nCodec == Codec.OPUS_CODEC));
-            items.Add(Only(Bool("ofec", "Error correction", () => c.opus.bFEC, v => c.opus.bFEC = v == true), () => c.nCodec == Codec.OPUS_CODEC));
-            items.Add(Only(Bool("odtx", "Send nothing during silence", () => c.opus.bDTX, v => c.opus.bDTX = v == true), () => c.nCodec == Codec.OPUS_CODEC));
+            items.Add(Only(Bool("ofec", "Error correction", () => c.opus.bFEC, v => c.opus.bFEC = v), () => c.nCodec == Codec.OPUS_CODEC));
+            items.Add(Only(Bool("odtx", "Send nothing during silence", () => c.opus.bDTX, v => c.opus.bDTX = v), () => c.nCodec == Codec.OPUS_CODEC));
             items.Add(Only(Number("otx", "Packet interval", () => c.opus.nTxIntervalMSec, v => c.opus.nTxIntervalMSec = v, 10, 500, 10, " milliseconds", null), () => c.nCodec == Codec.OPUS_CODEC));
             items.Add(Only(Choice("ofs", "Frame size", new[] { (0, "same as packet interval"), (2, "2.5 milliseconds"), (5, "5 milliseconds"), (10, "10 milliseconds"), (20, "20 milliseconds"), (40, "40 milliseconds"), (60, "60 milliseconds"), (80, "80 milliseconds"), (100, "100 milliseconds"), (120, "120 milliseconds") }, () => c.opus.nFrameSizeMSec, v => c.opus.nFrameSizeMSec = v), () => c.nCodec == Codec.OPUS_CODEC));
             items.Add(Only(Choice("sband", "Band", Bands, () => c.speex.nBandmode, v => c.speex.nBandmode = v), () => c.nCodec == Codec.SPEEX_CODEC));
             items.Add(Only(Number("sq", "Quality", () => c.speex.nQuality, v => c.speex.nQuality = v, 0, 10, 1, "", null), () => c.nCodec == Codec.SPEEX_CODEC));
             items.Add(Only(Number("stx", "Packet interval", () => c.speex.nTxIntervalMSec, v => c.speex.nTxIntervalMSec = v, 20, 500, 20, " milliseconds", null), () => c.nCodec == Codec.SPEEX_CODEC));
-            items.Add(Only(Bool("sst", "Stereo playback", () => c.speex.bStereoPlayback, v => c.speex.bStereoPlayback = v == true), () => c.nCodec == Codec.SPEEX_CODEC));
+            items.Add(Only(Bool("sst", "Stereo playback", () => c.speex.bStereoPlayback, v => c.speex.bStereoPlayback = v), () => c.nCodec == Codec.SPEEX_CODEC));
             items.Add(Only(Choice("vband", "Band", Bands, () => c.speex_vbr.nBandmode, v => c.speex_vbr.nBandmode = v), () => c.nCodec == Codec.SPEEX_VBR_CODEC));
             items.Add(Only(Number("vq", "Quality", () => c.speex_vbr.nQuality, v => c.speex_vbr.nQuality = v, 0, 10, 1, "", null), () => c.nCodec == Codec.SPEEX_VBR_CODEC));
             // Zero is a valid Speex VBR bitrate and is shown as "by quality" rather than as 0 bits
@@ -100,9 +100,9 @@ namespace TtCmd
             items.Add(Only(Number("vbit", "Bitrate", () => c.speex_vbr.nBitRate, v => c.speex_vbr.nBitRate = v, 0, 44000, 1000, "", v => v == 0 ? "by quality" : String.Format("{0} bits per second", v)), () => c.nCodec == Codec.SPEEX_VBR_CODEC));
             // Zero here means the maximum bitrate is unbounded, shown as "no limit".
             items.Add(Only(Number("vmax", "Maximum bitrate", () => c.speex_vbr.nMaxBitRate, v => c.speex_vbr.nMaxBitRate = v, 0, 44000, 1000, "", v => v == 0 ? "no limit" : String.Format("{0} bits per second", v)), () => c.nCodec == Codec.SPEEX_VBR_CODEC));
-            items.Add(Only(Bool("vdtx", "Send nothing during silence", () => c.speex_vbr.bDTX, v => c.speex_vbr.bDTX = v == true), () => c.nCodec == Codec.SPEEX_VBR_CODEC));
+            items.Add(Only(Bool("vdtx", "Send nothing during silence", () => c.speex_vbr.bDTX, v => c.speex_vbr.bDTX = v), () => c.nCodec == Codec.SPEEX_VBR_CODEC));
             items.Add(Only(Number("vtx", "Packet interval", () => c.speex_vbr.nTxIntervalMSec, v => c.speex_vbr.nTxIntervalMSec = v, 20, 500, 20, " milliseconds", null), () => c.nCodec == Codec.SPEEX_VBR_CODEC));
-            items.Add(Only(Bool("vst", "Stereo playback", () => c.speex_vbr.bStereoPlayback, v => c.speex_vbr.bStereoPlayback = v == true), () => c.nCodec == Codec.SPEEX_VBR_CODEC));
+            items.Add(Only(Bool("vst", "Stereo playback", () => c.speex_vbr.bStereoPlayback, v => c.speex_vbr.bStereoPlayback = v), () => c.nCodec == Codec.SPEEX_VBR_CODEC));
             return Form("Audio", items, new List<(string, string)> { ("0", "Done"), ("cancel", "Cancel") }) == "cancel" ? start : c;
         }
 
@@ -165,7 +165,7 @@ namespace TtCmd
         {
             // Without a session, only commands that need neither a session nor an account are
             // listed, and /leave is dropped since there is nothing to leave.
-            var shown = AllCommands.Where(c => s != null ? Denied(c, s) == null : !SessionCommands.Contains(c) && AccountCommands.Contains(c) == false && c != "/leave").ToList();
+            var shown = AllCommands.Where(c => s != null ? Denied(c, s) == null : !SessionCommands.Contains(c) && !AccountCommands.Contains(c) && c != "/leave").ToList();
             Out.Print("Commands: " + string.Join(", ", shown) + "." + (s == null ? " Connect to see the rest." : "") + " commands.txt explains each.");
         }
 
@@ -320,7 +320,7 @@ namespace TtCmd
                 default:
                     // Returning false passes the command on to other handlers; account and server
                     // commands below need a connection.
-                    if (AccountCommands.Contains(cmd) == false) return false;
+                    if (!AccountCommands.Contains(cmd)) return false;
                     if (s == null) { Out.Print("Not connected."); return true; }
                     switch (cmd)
                     {

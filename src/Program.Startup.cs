@@ -518,15 +518,15 @@ namespace TtCmd
             {
                 try
                 {
-                    string a = Menu("Main Menu", new List<(string, string)>
+                    string pick = Menu("Main Menu", new List<(string, string)>
                     {
                         ("1", "Connect"), ("2", "Add Server"), ("3", "Manage Servers"),
                         ("4", "Settings"), ("5", "Import a TeamTalk server (.tt file or tt:// link)"),
                     }, select);
-                    if (a == null) continue;
+                    if (pick == null) continue;
                     // Remembering the choice returns the cursor to the same item next time round.
-                    select = a;
-                    switch (a)
+                    select = pick;
+                    switch (pick)
                     {
                         case "1": MenuConnect(); break;
                         case "2": MenuAddServer(); break;

@@ -270,7 +270,7 @@ namespace TtCmd
                 }, () => a.uUserType, v => a.uUserType = v),
                 Text("note", "Note", () => a.szNote, v => a.szNote = v),
                 Text("init", "Channel to join at login", () => a.szInitChannel, v => a.szInitChannel = v),
-                Do("rights", "Rights", () => { var x = RightsMenu(a); if (x.HasValue) { a.uUserRights = x.GetValueOrDefault(); } }),
+                Do("rights", "Rights", () => { var x = RightsMenu(a); if (x.HasValue) { a.uUserRights = x.Value; } }),
                 Do("ops", "Operator in channels", () => a = AutoOpMenu(s, a)),
                 Number("bps", "Audio bitrate limit", () => a.nAudioCodecBpsLimit / 1000,
                     v => a.nAudioCodecBpsLimit = v * 1000, 0, 1000, 8, "",
