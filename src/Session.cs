@@ -860,10 +860,7 @@ namespace TtCmd
                     // An error before the logged-in event counts as a failed login, so Login stops
                     // waiting at once.
                     if (!loginOk && !loginDone.IsSet)
-                    {
-                        loginOk = false;
                         loginDone.Set();
-                    }
                     // Error number 2006 is reported as a permission refusal; any other error
                     // prints the server's text.
                     Out.Print(err.nErrorNo == 2006
