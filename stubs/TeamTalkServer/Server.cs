@@ -344,7 +344,7 @@ namespace StandIn
         static void MoveTo(Client c, int id)
         {
             if (c.ChannelId > 0)
-                LeaveChannel(c, true);
+                LeaveChannel(c, true, id);
             c.ChannelId = id;
             foreach (var o in Online())
                 Event(o, ClientEvent.CLIENTEVENT_CMD_USER_JOINED, id, Info(c, o));
@@ -352,14 +352,14 @@ namespace StandIn
                 SetOp(c.Id, id, true);
         }
 
-        static void LeaveChannel(Client c, bool cleanup)
+        static void LeaveChannel(Client c, bool cleanup, int joining = 0)
         {
             int id = c.ChannelId;
             c.ChannelId = 0;
             foreach (var o in Online())
                 Event(o, ClientEvent.CLIENTEVENT_CMD_USER_LEFT, id, Info(c, o));
-            // A temporary channel goes with its last user, and so may its temporary parents.
-            while (cleanup && chans.TryGetValue(id, out var ch) && (ch.uChannelType & ChannelType.CHANNEL_PERMANENT) == 0
+            // A temporary channel goes with its last user, and so may its temporary parents, but not the one being joined.
+            while (cleanup && id != joining && chans.TryGetValue(id, out var ch) && (ch.uChannelType & ChannelType.CHANNEL_PERMANENT) == 0
                 && !clients.Any(o => o.LoggedIn && o.ChannelId == id) && !chans.Values.Any(x => x.nParentID == id))
             {
                 Gone(id);

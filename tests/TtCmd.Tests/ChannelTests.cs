@@ -133,6 +133,14 @@ namespace TtCmd.Tests
                 App.Type("", "Password for Vault:");
                 Assert.Equal("Message", App.Prompt());
                 Assert.Equal(App.Session.Tt.GetRootChannelID(), App.Session.Tt.GetMyChannelID());
+                // Joining a temporary channel from its own temporary subchannel keeps the one joined.
+                App.Type("/create Harbor");
+                App.Wait("Joined Harbor");
+                App.Type("/create Dunes");
+                App.Wait("Joined Dunes");
+                App.Type("/join Harbor");
+                App.Wait("Joined Harbor");
+                Assert.Equal(App.Session.Tt.GetChannelIDFromPath("/Harbor/"), App.Session.Tt.GetMyChannelID());
             }
             finally
             {
